@@ -1,0 +1,130 @@
+using System;
+using System.ComponentModel;
+using System.Text.Json.Serialization;
+
+namespace DriverManager;
+
+public class DriverUpdate : INotifyPropertyChanged
+{
+    private bool _isSelected;
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set { _isSelected = value; OnPropertyChanged(nameof(IsSelected)); }
+    }
+
+    // Public display properties
+    public string DeviceName { get; set; } = "";
+    public string Publisher { get; set; } = "";
+    public string NewVersion { get; set; } = "";
+    public string SizeDisplay { get; set; } = "";
+    private string _status = "";
+    public string Status
+    {
+        get => _status;
+        set { _status = value; OnPropertyChanged(nameof(Status)); }
+    }
+
+    private string _statusColor = "Transparent";
+    public string StatusColor
+    {
+        get => _statusColor;
+        set { _statusColor = value; OnPropertyChanged(nameof(StatusColor)); }
+    }
+
+    public string Description { get; set; } = "";
+    public string DriverDate { get; set; } = "";
+    public string DriverDir { get; set; } = "";
+    public string VersionBefore { get; set; } = "";
+    public string DriverType { get; set; } = "";
+    public string[] MissingFiles { get; set; } = Array.Empty<string>();
+    /// <summary>
+    /// INF files owned by this driver.
+    /// </summary>
+    public string[] DriverOwnedFiles { get; set; } = Array.Empty<string>();
+
+    // Tracking fields
+    public string DeviceInstanceId { get; set; } = "";
+    public bool IsActionable { get; set; } = true;
+
+    // Dynamic category mapped for grouping
+    private string? _updateCategory;
+
+    // Internal tracking
+    internal object? WuaUpdate { get; set; }
+    public UpdateSource Source { get; set; }
+    public string? DownloadUrl { get; set; }
+    public string? InfFileName { get; set; }
+
+    // Aliases for XAML consistency
+    public string VersionBeforeDisplay => string.IsNullOrEmpty(VersionBefore) ? "—" : VersionBefore;
+    /// <summary>
+    /// Reads UpdateCategory, so a derived or assigned category changes this display text.
+    /// </summary>
+    public string NewVersionDisplay => string.IsNullOrEmpty(NewVersion) && UpdateCategory == "Update Available" 
+        ? "Version info missing" : NewVersion;
+    public long FileSizeBytes { get; set; }
+    [JsonIgnore]
+    public bool Force { get; set; }
+    public bool IsGeneric { get; set; }
+
+    // Derived properties for XAML
+    public string SourceDisplay => Source == UpdateSource.DriverServer ? "Server" : "Windows Update";
+    public string SourceBadgeColor => Source == UpdateSource.DriverServer ? "#1565C0" : "#2E7D32";
+    /// <summary>
+    /// "Repair" when the new version equals the version installed before,
+    /// "Upgrade" when the version actually increased,
+    /// "Update" otherwise (including when the before-version is unknown).
+    /// </summary>
+    public string VersionChangeKind
+    {
+        get
+        {
+            if (string.IsNullOrEmpty(NewVersion) || string.IsNullOrEmpty(VersionBefore))
+                return "Update";
+            if (NewVersion == VersionBefore) return "Repair";
+            // Numeric/dotted version compare; fall back to a generic "Update"
+            // when not comparable (e.g. multi-part strings with suffixes).
+            return Version.TryParse(NewVersion, out var nv)
+                && Version.TryParse(VersionBefore, out var bv) && nv > bv
+                    ? "Upgrade" : "Update";
+        }
+    }
+    [JsonIgnore]
+    public string UpdateCategory
+    {
+        // An explicitly set category wins; otherwise it is recomputed on every read from current
+        // fields, without change notification.
+        get => _updateCategory ?? DeriveCategory();
+        // CategorySortKey depends on this value, so both are raised to keep grouping in sync.
+        set { _updateCategory = value; OnPropertyChanged(nameof(UpdateCategory)); OnPropertyChanged(nameof(CategorySortKey)); }
+    }
+
+    private string DeriveCategory()
+    {
+        // Order matters: missing files outrank a "No Driver" status, so a device with both is
+        // Corrupted.
+        if (MissingFiles.Length > 0) return "Corrupted";
+        if (Status == "No Driver") return "No Driver Installed";
+        // A server-sourced entry with no installed version means nothing was installed, not an
+        // upgrade.
+        if (string.IsNullOrEmpty(VersionBefore) && Source == UpdateSource.DriverServer) return "No Driver Installed";
+        return "Update Available";
+    }
+
+    [JsonIgnore]
+    public int CategorySortKey => UpdateCategory switch
+    {
+        "Corrupted"         => 0,
+        "Update Available"  => 1,
+        "No Driver Installed" => 2,
+        "Up to Date"        => 3,
+        _                   => 99
+    };
+
+    [JsonIgnore]
+    public bool CanUpdate => IsActionable && UpdateCategory != "Up to Date";
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+    private void OnPropertyChanged(string p) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
+}
