@@ -15,6 +15,11 @@ public class DriverInfo
     public string[] MissingFiles   { get; set; } = Array.Empty<string>();
     public string[] DriverOwnedFiles { get; set; } = Array.Empty<string>();
     public string DeviceInstanceId { get; set; } = "";
+    public uint   ConfigManagerErrorCode { get; set; }
+    /// <summary>"Printer" or "NonPrinter".</summary>
+    public string DriverType       { get; set; } = "";
+    /// <summary>Printer driver name without its manufacturer prefix.</summary>
+    public string ModelName        { get; set; } = "";
 
     // Display helpers
     public string StatusDisplay => Status == "OK" ? "" : Status;

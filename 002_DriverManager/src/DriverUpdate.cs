@@ -36,6 +36,15 @@ public class DriverUpdate : INotifyPropertyChanged
     public string DriverDate { get; set; } = "";
     public string DriverDir { get; set; } = "";
     public string VersionBefore { get; set; } = "";
+    private string? _versionAfter;
+    /// <summary>
+    /// What the row shows as installed once an install has run; null before that.
+    /// </summary>
+    public string? VersionAfter
+    {
+        get => _versionAfter;
+        set { _versionAfter = value; OnPropertyChanged(nameof(VersionAfter)); }
+    }
     public string DriverType { get; set; } = "";
     public string[] MissingFiles { get; set; } = Array.Empty<string>();
     /// <summary>
@@ -57,6 +66,7 @@ public class DriverUpdate : INotifyPropertyChanged
     public string? InfFileName { get; set; }
 
     // Aliases for XAML consistency
+    public string DisplayName => DeviceName;
     public string VersionBeforeDisplay => string.IsNullOrEmpty(VersionBefore) ? "—" : VersionBefore;
     /// <summary>
     /// Reads UpdateCategory, so a derived or assigned category changes this display text.
@@ -121,6 +131,25 @@ public class DriverUpdate : INotifyPropertyChanged
         "Up to Date"        => 3,
         _                   => 99
     };
+
+    /// <summary>
+    /// True for a healthy row whose offered version is missing or equals the installed one.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsNoUpdateFound => MissingFiles.Length == 0 && Status is "" or "OK"
+        && (string.IsNullOrEmpty(NewVersion) || NewVersion == VersionBefore);
+
+    /// <summary>
+    /// Fills the offered version from the Windows Update entry and the installed version from the
+    /// device's registry key, where they are still empty.
+    /// </summary>
+    public void ComputeVersions()
+    {
+        if (string.IsNullOrEmpty(NewVersion) && WuaUpdate is not null)
+            try { NewVersion = (string?)((dynamic)WuaUpdate).DriverVersion ?? ""; } catch { }
+        if (string.IsNullOrEmpty(VersionBefore) && !string.IsNullOrEmpty(DeviceInstanceId))
+            VersionBefore = DriverBackupService.GetRegistryDriverVersion(DeviceInstanceId) ?? "";
+    }
 
     [JsonIgnore]
     public bool CanUpdate => IsActionable && UpdateCategory != "Up to Date";

@@ -13,8 +13,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
 using DriverCore;
-using DriverCore.Services;
-using GarraviaDriverManager;
 
 namespace DriverManager
 {

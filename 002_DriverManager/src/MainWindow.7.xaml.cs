@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
-using DriverManager.Updaters;
 using Microsoft.Win32;
 using System.Net.Http;
 
@@ -22,11 +21,9 @@ public partial class MainWindow : Window
     private List<DriverInfo> _filteredInventory   = new();   // Tab 2 search results
 
     // -- Updates tab state -----------------------------------------------
-    private readonly ObservableCollection<DriverUpdate> _updates = new();
     private List<DriverUpdate> _filteredUpdates = new();
     private bool _isDownloading;
     private readonly List<string> _excludedHardwareIds = new();
-    private string _driverServerUrl = "";
 
     private void OpenSettings_Click(object sender, RoutedEventArgs e)
     {
@@ -46,7 +43,7 @@ public partial class MainWindow : Window
             SaveDriverServerUrl();
 
             // Apply: re-run update check so excluded IDs take effect
-            _updates.Clear();
+            _driverUpdates.Clear();
             RefreshUpdatesDisplay();
             // The check is fire-and-forget. Its own catch and finally blocks deal with errors and
             // the summary.
@@ -311,7 +308,7 @@ public partial class MainWindow : Window
                 // Only server updates that come with a download link and are not flagged
                 // "Incorrect driver installed" can fill in a problem. With several updates for one
                 // name, the first one added wins.
-                var lookup = _updates
+                var lookup = _driverUpdates
                     .Where(u => u.Source == UpdateSource.DriverServer
                              && u.Status != "Incorrect driver installed"
                              && !string.IsNullOrEmpty(u.DownloadUrl))

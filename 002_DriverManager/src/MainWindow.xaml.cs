@@ -1,4 +1,3 @@
-using AppGuard;
 using Microsoft.Win32;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
