@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Management;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -644,4 +645,260 @@ public static class DriverBackupService
         }
         catch { return ""; }
     }
+
+    // ── Printer heal ──────────────────────────────────────────────────────────
+
+    public sealed record PrinterHealAssessment(List<string> Unresolved, HealBlockReason Reason);
+
+    private sealed record PrinterQueue(string Name, string DriverName, bool Down);
+
+    // %LocalAppData%\DriverManager, the folder above BackupRoot.
+    private static readonly string AppDataRoot        = Path.GetDirectoryName(BackupRoot)!;
+    private static readonly string HealNotePath       = Path.Combine(AppDataRoot, "heal_note.txt");
+    private static readonly string CorruptedStatePath = Path.Combine(AppDataRoot, "corrupted_drivers.json");
+
+    // Outcome of the last Set-Printer re-link in this process, reported by AssessPrinterHeal.
+    private static volatile bool _lastRelinkDenied;
+
+    public static List<string> GetBrokenPrinters()
+    {
+        try
+        {
+            return ReadPrinterQueues()
+                .Where(q => q.Down && q.DriverName.Length > 0)
+                .Select(q => q.DriverName)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+        }
+        catch (Exception ex)
+        {
+            App.Log($"[PrinterHeal] GetBrokenPrinters: {ex.Message}");
+            return new();
+        }
+    }
+
+    public static PrinterHealAssessment AssessPrinterHeal(IEnumerable<string> driverNames)
+    {
+        var names = driverNames.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        try
+        {
+            var queues = ReadPrinterQueues();
+            bool missing = false;
+            var unresolved = names.Where(n =>
+            {
+                var own = queues.Where(q => q.DriverName.Equals(n, StringComparison.OrdinalIgnoreCase)).ToList();
+                if (own.Count == 0) missing = true;
+                return own.Count == 0 || own.Any(q => q.Down);
+            }).ToList();
+            var reason = unresolved.Count == 0 ? HealBlockReason.None
+                : _lastRelinkDenied ? HealBlockReason.AclDenied
+                : missing ? HealBlockReason.QueueMissing
+                : HealBlockReason.BindLag;
+            if (unresolved.Count > 0)
+                App.Log($"[PrinterHeal] Unresolved: {string.Join(", ", unresolved)} ({reason})");
+            return new(unresolved, reason);
+        }
+        catch (Exception ex)
+        {
+            // An unreadable printer store proves nothing healed; the log says why.
+            App.Log($"[PrinterHeal] AssessPrinterHeal: {ex.Message}");
+            return new(names, names.Count == 0 ? HealBlockReason.None : HealBlockReason.BindLag);
+        }
+    }
+
+    public static void AutoBindPrintersToDrivers()
+    {
+        try
+        {
+            var installed = InstalledPrinterDrivers();
+            var down = ReadPrinterQueues(installed)
+                .Where(q => q.Down && installed.Contains(q.DriverName))
+                .ToList();
+            if (down.Count == 0) App.Log("[PrinterHeal] Auto-bind: no down queue with an installed driver");
+            foreach (var q in down) RelinkQueue(q.Name, q.DriverName);
+        }
+        catch (Exception ex) { App.Log($"[PrinterHeal] AutoBindPrintersToDrivers: {ex.Message}"); }
+    }
+
+    public static void FixDownPrinterQueues(bool suppressRetryNo)
+    {
+        try
+        {
+            int onlined = SetQueuesOnline(null);
+            var stillDown = ReadPrinterQueues().Where(q => q.Down).Select(q => q.Name).ToList();
+            if (stillDown.Count > 0 && !suppressRetryNo)
+            {
+                App.Log($"[PrinterHeal] Still down: {string.Join(", ", stillDown)} — restarting spooler");
+                RestartSpooler();
+                stillDown = ReadPrinterQueues().Where(q => q.Down).Select(q => q.Name).ToList();
+            }
+            App.Log(stillDown.Count == 0
+                ? $"[PrinterHeal] {onlined} queue(s) set online — all queues online"
+                : $"[PrinterHeal] {onlined} queue(s) set online — still down: {string.Join(", ", stillDown)}");
+        }
+        catch (Exception ex) { App.Log($"[PrinterHeal] FixDownPrinterQueues: {ex.Message}"); }
+    }
+
+    public static void HealPrinterQueues(IEnumerable<string> driverNames)
+    {
+        var names = driverNames.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        App.Log($"[PrinterHeal] Healing queues of: {string.Join(", ", names)}");
+        RestartSpooler();
+        foreach (var driver in names)
+            foreach (var queue in GetPrinterNamesForDriver(driver))
+                RelinkQueue(queue, driver);
+    }
+
+    public static void VerifyAndHealPrinters(IEnumerable<string> driverNames)
+    {
+        var names = driverNames.ToList();
+        var assessment = AssessPrinterHeal(names);
+        for (int round = 1; round <= 3 && assessment.Unresolved.Count > 0; round++)
+        {
+            App.Log($"[PrinterHeal] Verify round {round}: re-linking and bringing queues online");
+            AutoBindPrintersToDrivers();
+            FixDownPrinterQueues(suppressRetryNo: true);
+            Thread.Sleep(2000);
+            assessment = AssessPrinterHeal(names);
+        }
+        if (assessment.Unresolved.Count == 0)
+        {
+            App.Log("[PrinterHeal] All healed printers verified online");
+            return;
+        }
+        try
+        {
+            Directory.CreateDirectory(AppDataRoot);
+            File.WriteAllText(HealNotePath, $"retried after driver install: {string.Join(", ", assessment.Unresolved)}");
+            App.Log($"[PrinterHeal] Heal note written for {string.Join(", ", assessment.Unresolved)}");
+        }
+        catch (Exception ex) { App.Log($"[PrinterHeal] Heal note: {ex.Message}"); }
+    }
+
+    public static void ClearHealNote()
+    {
+        try
+        {
+            if (!File.Exists(HealNotePath)) return;
+            File.Delete(HealNotePath);
+            App.Log("[PrinterHeal] Heal note cleared");
+        }
+        catch (Exception ex) { App.Log($"[PrinterHeal] ClearHealNote: {ex.Message}"); }
+    }
+
+    public static List<(string DriverName, string[] MissingFiles)> ScanCorruptedDriverFiles()
+    {
+        var result = new List<(string DriverName, string[] MissingFiles)>();
+        try
+        {
+            foreach (var (name, files) in DriverCore.DriverExporter.EnumeratePrinterDriverFiles())
+            {
+                var missing = files.Where(f => !File.Exists(f)).ToArray();
+                if (missing.Length > 0) result.Add((name, missing));
+            }
+            Directory.CreateDirectory(AppDataRoot);
+            File.WriteAllText(CorruptedStatePath, JsonSerializer.Serialize(
+                result.Select(r => new { r.DriverName, r.MissingFiles }),
+                new JsonSerializerOptions { WriteIndented = true }));
+            App.Log($"[PrinterHeal] Corrupted-file scan: {result.Count} driver(s) missing files");
+        }
+        catch (Exception ex) { App.Log($"[PrinterHeal] ScanCorruptedDriverFiles: {ex.Message}"); }
+        return result;
+    }
+
+    private static HashSet<string> InstalledPrinterDrivers() =>
+        DriverCore.DriverExporter.EnumeratePrinterDriverFiles()
+            .Select(d => d.Name)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+    private static List<PrinterQueue> ReadPrinterQueues(HashSet<string>? installed = null)
+    {
+        var known  = installed ?? InstalledPrinterDrivers();
+        var queues = new List<PrinterQueue>();
+        ForEachQueue(mo =>
+        {
+            var driver = mo["DriverName"]?.ToString() ?? "";
+            // PrinterStatus 7 and DetectedErrorState 9 both mean offline.
+            bool down = mo["WorkOffline"] is true
+                || Convert.ToInt32(mo["PrinterStatus"] ?? 0) == 7
+                || Convert.ToInt32(mo["DetectedErrorState"] ?? 0) == 9
+                || !known.Contains(driver);
+            queues.Add(new(mo["Name"]?.ToString() ?? "", driver, down));
+        });
+        return queues;
+    }
+
+    private static void ForEachQueue(Action<ManagementObject> action)
+    {
+        using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
+        using var results  = searcher.Get();
+        foreach (ManagementObject mo in results)
+            using (mo) action(mo);
+    }
+
+    // Clears WorkOffline on the named queue, or on every queue when name is null.
+    private static int SetQueuesOnline(string? queueName)
+    {
+        int count = 0;
+        ForEachQueue(mo =>
+        {
+            var name = mo["Name"]?.ToString() ?? "";
+            if (mo["WorkOffline"] is not true) return;
+            if (queueName != null && !name.Equals(queueName, StringComparison.OrdinalIgnoreCase)) return;
+            try
+            {
+                mo["WorkOffline"] = false;
+                mo.Put();
+                count++;
+                App.Log($"[PrinterHeal] '{name}' set online");
+            }
+            catch (Exception ex) { App.Log($"[PrinterHeal] Could not set '{name}' online: {ex.Message}"); }
+        });
+        return count;
+    }
+
+    private static void RelinkQueue(string queue, string driver)
+    {
+        try
+        {
+            var psi = new ProcessStartInfo
+            {
+                FileName              = "powershell",
+                Arguments             = "-NonInteractive -Command \"Set-Printer -Name $env:DM_PRINTER_NAME -DriverName $env:DM_PRINTER_DRIVER -ErrorAction Stop\"",
+                UseShellExecute       = false,
+                CreateNoWindow        = true,
+                RedirectStandardError = true
+            };
+            psi.Environment["DM_PRINTER_NAME"]   = queue;
+            psi.Environment["DM_PRINTER_DRIVER"] = driver;
+            using var p = Process.Start(psi);
+            if (p == null) return;
+            var err = p.StandardError.ReadToEnd();
+            if (!p.WaitForExit(30_000))
+            {
+                App.Log($"[PrinterHeal] Re-link '{queue}' → '{driver}' timed out");
+                return;
+            }
+            _lastRelinkDenied = p.ExitCode != 0 &&
+                (err.Contains("denied", StringComparison.OrdinalIgnoreCase) || err.Contains("0x80070005"));
+            if (p.ExitCode == 0)
+                App.Log($"[PrinterHeal] Re-linked '{queue}' → '{driver}'");
+            else
+                App.Log($"[PrinterHeal] Re-link '{queue}' → '{driver}' failed (exit {p.ExitCode}" +
+                        (_lastRelinkDenied ? ", access denied" : "") + $"): {err.Trim()}");
+            // A queue left offline stays down even with the right driver, so it is brought online either way.
+            SetQueuesOnline(queue);
+        }
+        catch (Exception ex) { App.Log($"[PrinterHeal] Re-link '{queue}': {ex.Message}"); }
+    }
+
+    private static void RestartSpooler()
+    {
+        RunNetCommandAsync("stop spooler /y").GetAwaiter().GetResult();
+        RunNetCommandAsync("start spooler").GetAwaiter().GetResult();
+    }
 }
+
+// Why a printer heal could not be confirmed: the last re-link was refused, a driver has no queue,
+// or the queues have not come online yet.
+public enum HealBlockReason { None, AclDenied, BindLag, QueueMissing }

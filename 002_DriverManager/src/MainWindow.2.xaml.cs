@@ -357,7 +357,7 @@ namespace DriverManager
                 otherVersItem.Click += (_, _) => ShowSvrVerDialogAsync(update);
                 menu.Items.Add(otherVersItem);
             }
-            var hideItem = MakeMenuItem("Don't show again", "\uED1A", iconKey: "WarnBannerIcon");
+            var hideItem = MakeMenuItem("Don't show again", "\uED1A", resourceKey: "WarnBannerIcon");
             hideItem.Click += (_, _) => HideUpdate(update);
             menu.Items.Add(new Separator { Style = (Style)FindResource("ThemedSeparator") });
             menu.Items.Add(hideItem);

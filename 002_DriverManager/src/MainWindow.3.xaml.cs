@@ -481,7 +481,8 @@ namespace DriverManager
 
         private void RollbackGrid_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) { }
 
-        private void UpdateRestoreSelectedButton() { }
+        private void UpdateRestoreSelectedButton() =>
+            BtnRestoreSelected.IsEnabled = _rollbackBackups.Any(b => b.IsSelected);
 
         private async void BtnRestoreSelected_Click(object sender, RoutedEventArgs e)
         {
@@ -543,7 +544,7 @@ namespace DriverManager
             var allOk = failed == 0;
             // Drivers are rescanned only when everything succeeded. The rescan is not awaited, so
             // the tab reloads with the previous scan's versions.
-            if (allOk)  _ = LoadDriversAsync();
+            if (allOk)  LoadDriversAsync();
             LoadRollbacks();
             var resultTitle   = selected.Count == 1 ? selected[0].DriverName : $"{done} of {selected.Count} drivers restored";
             var resultVersion = selected.Count == 1 ? selected[0].Version    : null;

@@ -128,6 +128,12 @@ namespace DriverManager
 
         // ------------------------------------------------------------------ Data loading
 
+        private void BtnRefreshHardware_Click(object sender, RoutedEventArgs e)
+        {
+            _hardwareLoaded = false;
+            LoadHardwareInfoAsync();
+        }
+
         private void LoadHardwareInfoAsync()
         {
             // The flag is set before the work starts, so a second call while loading returns at

@@ -74,6 +74,8 @@ namespace DriverManager
              .Where(w => w.Length >= 4)
              .Select(w => w.ToUpperInvariant());
 
+        private static bool SharesDeviceWord(string a, string b) => ExtractWords(a).Intersect(ExtractWords(b)).Any();
+
         static void RenderTabSummary(string title, StackPanel panel, ref System.Text.StringBuilder sb)
         {
             sb.AppendLine($"=== {title} ===");

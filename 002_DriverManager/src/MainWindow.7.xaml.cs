@@ -22,8 +22,11 @@ public partial class MainWindow : Window
 
     // -- Updates tab state -----------------------------------------------
     private List<DriverUpdate> _filteredUpdates = new();
+    private const int UpdatesPageSize = 25;
+    private int _updatesCurrentPage = 1;
     private bool _isDownloading;
     private readonly List<string> _excludedHardwareIds = new();
+    internal IReadOnlyList<string> ExcludedHardwareIds => _excludedHardwareIds;
 
     private void OpenSettings_Click(object sender, RoutedEventArgs e)
     {
@@ -154,7 +157,7 @@ public partial class MainWindow : Window
                         matchInstanceId = matched.DeviceInstanceId;
                     }
 
-                    AddUpdate(new DriverUpdate
+                    OnServerDriverFound(new DriverUpdate
                     {
                         IsSelected      = true,
                         DeviceName      = name,
@@ -164,7 +167,7 @@ public partial class MainWindow : Window
                         DeviceInstanceId = matchInstanceId,
                         Description     = description,
                         DriverDate      = dateStr,
-                        SizeDisplay     = FormatBytes(maxBytes),
+                        SizeDisplay     = DriverServerClient.FormatBytes(maxBytes),
                         Source          = UpdateSource.WindowsUpdate,
                         WuaUpdate       = u,
                         IsGeneric       = IsWindowsGenericDriver(driverClass, name)
@@ -202,10 +205,10 @@ public partial class MainWindow : Window
             try
             {
                 var printerPayload = GetPrinterDrivers()
-                    .Select(p => (p.DeviceName, p.InfFileName, p.DriverVersion, p.MatchingDeviceIds, p.ExcludingDeviceIds))
+                    .Select(p => (p.Name, p.Version, p.Dir, p.OwnedFiles, p.MissingFiles))
                     .ToList();
 
-                var printerUpdates = await DriverServerClient.GetPrinterUpdatesAsync(_driverServerUrl, printerPayload, nonPrinterNames);
+                var printerUpdates = await DriverServerClient.GetPrinterUpdatesAsync(_driverServerUrl, printerPayload, _allDrivers.Where(d => d.DriverType == "Printer" && d.Status != "OK").Select(d => d.DeviceName).ToHashSet(StringComparer.OrdinalIgnoreCase));
 
                 foreach (var u in printerUpdates)
                 {
@@ -235,7 +238,7 @@ public partial class MainWindow : Window
                 }
 
                 foreach (var u in printerUpdates)
-                    AddUpdate(u);
+                    OnServerDriverFound(u);
 
                 App.Log($"[DriverServer] Found {printerUpdates.Count} printer update(s).");
             }
@@ -253,12 +256,12 @@ public partial class MainWindow : Window
             {
                 var nonPrinterPayload = _allDrivers
                     .Where(d => d.DriverType != "Printer")
-                    .Select(d => (d.DeviceName, d.ConfigManagerErrorCode.ToString(), d.DriverType, d.DriverDate))
+                    .Select(d => (d.DeviceName, d.DriverVersion, d.DeviceInstanceId, ""))
                     .ToList();
 
                 App.Log($"[NonPrinterCheck] Sending {nonPrinterPayload.Count} device(s) to server check.");
 
-                var nonPrinterUpdates = await DriverServerClient.GetNonPrinterUpdatesAsync(_driverServerUrl, nonPrinterPayload, nonPrinterNames, problemDeviceNames);
+                var nonPrinterUpdates = await DriverServerClient.GetNonPrinterUpdatesAsync(_driverServerUrl, nonPrinterPayload, problemDeviceNames, nonPrinterAll.Where(d => d.ConfigManagerErrorCode != 0).Select(d => d.DeviceInstanceId).ToHashSet(StringComparer.OrdinalIgnoreCase));
 
                 foreach (var u in nonPrinterUpdates.Where(u => u.Source == UpdateSource.DriverPackInfo))
                 {
@@ -273,7 +276,7 @@ public partial class MainWindow : Window
                 }
 
                 foreach (var u in nonPrinterUpdates)
-                    AddUpdate(u);
+                    OnServerDriverFound(u);
 
                 App.Log($"[DriverServer] Found {nonPrinterUpdates.Count} non-printer update(s).");
             }
@@ -370,7 +373,7 @@ public partial class MainWindow : Window
 
                 // Every problem that gets this far is added, whether or not it was filled from the
                 // server or reported.
-                AddUpdate(problem);
+                OnServerDriverFound(problem);
             }
 
             // The report is sent without awaiting, so a slow or failing send does not hold up the
@@ -423,4 +426,86 @@ public partial class MainWindow : Window
     }
 
     private void OnFilterUpdates(object sender, RoutedEventArgs e) => RefreshUpdatesDisplay();
+
+    /// <summary>
+    /// Drops the rows of excluded hardware, then shows the current page of the rows that pass the
+    /// search box and the generic-driver filter, in the grid's order.
+    /// </summary>
+    private void RefreshUpdatesDisplay()
+    {
+        foreach (var u in _driverUpdates.Where(u => GetHardwareIdsFromRegistry(u.DeviceInstanceId)
+                     .Any(id => _excludedHardwareIds.Contains(id, StringComparer.OrdinalIgnoreCase))).ToList())
+            _driverUpdates.Remove(u);
+
+        _filteredUpdates = _driverUpdates
+            .Where(u => DriverSearchFilter(u) && !(ChkHideGeneric.IsChecked == true && u.IsGeneric))
+            .OrderBy(u => u.CategorySortKey).ThenBy(u => u.DeviceName)
+            .ToList();
+        int totalPages = (int)Math.Max(1, Math.Ceiling((double)_filteredUpdates.Count / UpdatesPageSize));
+        _updatesCurrentPage = Math.Clamp(_updatesCurrentPage, 1, totalPages);
+        var page = _filteredUpdates.Skip((_updatesCurrentPage - 1) * UpdatesPageSize).Take(UpdatesPageSize).ToHashSet();
+
+        var view = SetupUpdatesView();
+        view.Filter = o => DriverSearchFilter(o) && page.Contains(o);
+        UpdatesGrid.ItemsSource = view;
+
+        UpdatesPagerPanel.Children.Clear();
+        for (int p = 1; p <= totalPages; p++)
+        {
+            var pill = new System.Windows.Controls.Button
+            {
+                Content = p.ToString(), Tag = p, MinWidth = 28, Margin = new Thickness(2, 0, 2, 0),
+                IsEnabled = p != _updatesCurrentPage,
+            };
+            pill.Click += OnPageClick;
+            UpdatesPagerPanel.Children.Add(pill);
+        }
+        TxtUpdatesPageInfo.Text = $"Page {_updatesCurrentPage} of {totalPages} · {_filteredUpdates.Count} update(s)";
+    }
+
+    /// <summary>Lists the rows left unticked; choosing one ticks it again.</summary>
+    private void RefreshUncheckedDriversMenu()
+    {
+        MenuUncheckedDrivers.Items.Clear();
+        foreach (var u in _driverUpdates.Where(u => !u.IsSelected && u.CanUpdate))
+        {
+            var item = MakeMenuItem(u.DeviceName, "\uE73A");
+            item.Click += (_, _) => { u.IsSelected = true; RefreshUncheckedDriversMenu(); };
+            MenuUncheckedDrivers.Items.Add(item);
+        }
+        MenuUncheckedDrivers.IsEnabled = MenuUncheckedDrivers.Items.Count > 0;
+    }
+
+    /// <summary>Lists the excluded hardware IDs; choosing one lifts its exclusion.</summary>
+    private void RefreshExcludedUpdatesMenu()
+    {
+        MenuExcludedUpdates.Items.Clear();
+        foreach (var id in _excludedHardwareIds)
+        {
+            var item = MakeMenuItem(id, "\uE711");
+            item.Click += (_, _) => { _excludedHardwareIds.Remove(id); RefreshExcludedUpdatesMenu(); };
+            MenuExcludedUpdates.Items.Add(item);
+        }
+        MenuExcludedUpdates.IsEnabled = MenuExcludedUpdates.Items.Count > 0;
+    }
+
+    private void UpdateProblemsPlaceholderVisibility()
+    {
+        DriverProblemsGrid.ItemsSource = _driverProblems;
+        DriverProblemsGrid.Visibility  = _driverProblems.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        ProblemsPlaceholder.Visibility = _driverProblems.Count > 0 ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    private void UpdateUpdatesSummary()
+    {
+        int wu     = _driverUpdates.Count(u => u.Source == UpdateSource.WindowsUpdate);
+        int server = _driverUpdates.Count(u => u.Source == UpdateSource.DriverServer && !string.IsNullOrEmpty(u.DownloadUrl));
+        TxtUpdatesSummary.Text = $"{_driverUpdates.Count} update(s): {wu} from Windows Update, {server} from the driver server";
+        SetUpdateUiState(_driverUpdates.Count == 0 ? "noUpdates" : "results");
+    }
+
+    /// <summary>Microsoft's own class drivers, and anything titled generic.</summary>
+    private static bool IsWindowsGenericDriver(string provider, string name) =>
+        provider.Equals("Microsoft", StringComparison.OrdinalIgnoreCase)
+        || name.Contains("Generic", StringComparison.OrdinalIgnoreCase);
 }

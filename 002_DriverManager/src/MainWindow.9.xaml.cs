@@ -12,6 +12,15 @@ namespace DriverManager
 {
     public partial class MainWindow : Window
     {
+        // Server installs of the last run that landed: device name → version installed.
+        private Dictionary<string, string> FreshlyInstalledVersions = new(StringComparer.OrdinalIgnoreCase);
+
+        private void ShowInstallSummary(List<DriverUpdateResult> results, bool anySuccess, bool reboot)
+        {
+            new UpdateSummaryDialog(this, results, reboot).ShowDialog();
+            if (anySuccess) LoadDriversAsync();
+        }
+
         // Runs off the UI thread; every UI access goes through the dispatcher.
         private async Task RunInstallAsync(string restoreMode, List<DriverUpdate> serverTargets,
             List<DriverUpdate> wuaTargets, string installMethod)

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Management;
+using System.Runtime.InteropServices;
 using System.Windows;
+using DriverCore;
 
 namespace DriverManager;
 
@@ -85,6 +89,9 @@ public partial class MainWindow
                         DriverDir       = pDir,
                         MissingFiles    = pMissingFiles,
                         DriverOwnedFiles= pOwnedFiles,
+                        DriverType      = "Printer",
+                        ModelName       = pName.StartsWith(pManufacturer + " ", StringComparison.OrdinalIgnoreCase)
+                                          ? pName[(pManufacturer.Length + 1)..] : pName,
                     });
 
                     // Only the printer store's "Corrupted" status produces a server report. Other
@@ -170,6 +177,8 @@ public partial class MainWindow
                                     : DeviceStatusLabel(entityError),
                             DeviceClass      = isPrinter ? "" : devClass,
                             DeviceInstanceId = deviceCode,
+                            ConfigManagerErrorCode = entityError,
+                            DriverType       = "NonPrinter",
                         });
 
                         // Codes 1 and 28 are still shown with an error status but are never sent
@@ -227,6 +236,8 @@ public partial class MainWindow
                                                : DeviceStatusLabel(entError),
                         DeviceClass      = "",
                         DeviceInstanceId = did,
+                        ConfigManagerErrorCode = entError,
+                        DriverType       = "NonPrinter",
                     });
                 }
 
@@ -255,6 +266,8 @@ public partial class MainWindow
                     }
 
                     _allDrivers = new System.Collections.ObjectModel.ObservableCollection<DriverInfo>(drivers);
+                    _driverProblems = drivers.Where(d => d.Status != "OK").ToList();
+                    UpdateProblemsPlaceholderVisibility();
                     // A quick scan resets _fullScanDone, so anything relying on a full scan must
                     // run it again.
                     _fullScanDone = false;
@@ -399,4 +412,78 @@ public partial class MainWindow
             App.Log($"[UpdateAttempt] ReportUpdateAttemptsAsync error: {ex.Message}");
         }
     }
+
+    // Codes 45 and 47: the device is unplugged or prepared for removal, not failing.
+    internal static bool IsTransientDeviceCode(uint code) => _transientDeviceCodes.Contains(code);
+
+    /// <summary>Status text for a Device Manager problem code; code 28 means no driver.</summary>
+    internal static string DeviceStatusLabel(uint code) => code switch
+    {
+        22 => "Disabled",
+        28 => "No Driver",
+        _  => $"Error (Code {code})",
+    };
+
+    /// <summary>"20230115000000.******+000" gives "2023-01-15"; anything unreadable gives "".</summary>
+    private static string ParseDmtfDate(string dmtf) =>
+        dmtf.Length >= 8 && DateTime.TryParseExact(dmtf[..8], "yyyyMMdd", CultureInfo.InvariantCulture,
+            DateTimeStyles.None, out var date)
+            ? date.ToString("yyyy-MM-dd")
+            : "";
+
+    /// <summary>
+    /// The spooler's installed printer drivers (level 6), each with the files it lists. A driver
+    /// with any of those files gone is "Corrupted".
+    /// </summary>
+    private static List<(string Name, string Manufacturer, string Version, string Date, string Status,
+        string Dir, string[] MissingFiles, string Provider, string[] OwnedFiles)> GetPrinterDrivers()
+    {
+        var result = new List<(string, string, string, string, string, string, string[], string, string[])>();
+        var filesByName = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (name, files) in DriverExporter.EnumeratePrinterDriverFiles())
+            filesByName.TryAdd(name, files);
+
+        uint needed = 0, returned = 0;
+        EnumPrinterDrivers(null, null, 6, 0, 0, ref needed, ref returned);
+        if (needed == 0) return result;
+        nint buf = Marshal.AllocHGlobal((int)needed);
+        try
+        {
+            if (!EnumPrinterDrivers(null, null, 6, buf, needed, ref needed, ref returned)) return result;
+            int stride = Marshal.SizeOf<NativePrinter.DRIVER_INFO_6>();
+            for (int i = 0; i < returned; i++)
+            {
+                var info = Marshal.PtrToStructure<NativePrinter.DRIVER_INFO_6>(buf + i * stride);
+                string name = Marshal.PtrToStringUni(info.pName) ?? "";
+                if (string.IsNullOrWhiteSpace(name)) continue;
+                // dwlDriverVersion packs the four 16-bit parts, major first.
+                ulong v = info.dwlDriverVersion;
+                string[] owned = filesByName.GetValueOrDefault(name) ?? [];
+                string[] missing = owned.Where(f => !File.Exists(f)).ToArray();
+                result.Add((name, Marshal.PtrToStringUni(info.pMfgName) ?? "",
+                    $"{v >> 48}.{(v >> 32) & 0xFFFF}.{(v >> 16) & 0xFFFF}.{v & 0xFFFF}",
+                    info.ftDriverDate > 0 ? DateTime.FromFileTime(info.ftDriverDate).ToString("yyyy-MM-dd") : "",
+                    missing.Length > 0 ? "Corrupted" : "OK",
+                    Path.GetDirectoryName(Marshal.PtrToStringUni(info.pDriverPath) ?? "") ?? "",
+                    missing, Marshal.PtrToStringUni(info.pProvider) ?? "", owned));
+            }
+        }
+        catch (Exception ex) { App.Log($"[Drivers] Printer driver list failed: {ex.Message}"); }
+        finally { Marshal.FreeHGlobal(buf); }
+        return result;
+    }
+
+    /// <summary>The version installed now: the spooler's for a printer, the registry's otherwise.</summary>
+    private static string GetCurrentInstalledVersion(string deviceName, bool isPrinter, string deviceInstanceId) =>
+        isPrinter
+            ? GetPrinterDrivers().FirstOrDefault(p => p.Name.Equals(deviceName, StringComparison.OrdinalIgnoreCase)).Version ?? ""
+            : DriverBackupService.GetRegistryDriverVersion(deviceInstanceId) ?? "";
+
+    /// <summary>
+    /// An install that reported success while the device still runs the version it had before,
+    /// and that version is not the target.
+    /// </summary>
+    private static bool IsSilentFailedUpdate(string? before, string? target, string? actual) =>
+        !string.IsNullOrEmpty(actual) && string.Equals(actual, before, StringComparison.OrdinalIgnoreCase)
+        && !string.Equals(actual, target, StringComparison.OrdinalIgnoreCase);
 }

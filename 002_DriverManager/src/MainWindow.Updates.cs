@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using DriverCore;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -143,6 +148,8 @@ public partial class MainWindow
                 TxtUpdateStatus.Text  = statusMsg;
 
                 SetUpdateUiState(results.Count == 0 ? "noUpdates" : "results");
+                SaveScanCache();
+                LoadScanCache();
 
                 if (results.Count == 0)
                     Services.AuditLog.LogCheckUpdates("no updates found");
@@ -331,6 +338,14 @@ public partial class MainWindow
                 });
             }
 
+            // ── Driver Server packages: disk space, restore point, backup, install, history, summary
+            if (serverTargets.Count > 0)
+            {
+                await RunInstallAsync(restoreMode, serverTargets, [], installMethod);
+                foreach (DriverUpdate s in serverTargets)
+                    Tick(ref serverDone, s.DeviceName, FreshlyInstalledVersions.ContainsKey(s.DeviceName));
+            }
+
             // ── WUA driver updates ────────────────────────────────────────────
             List<DriverUpdate> wuaUpdates = wuaTargets.Where(u => u.WuaUpdate is not null).ToList();
             // These lists are drawn from wuaTargets, which already required a non-null WuaUpdate,
@@ -376,6 +391,7 @@ public partial class MainWindow
                     {
                         wuaResults.TryGetValue(u.DeviceName, out string? err);
                         Tick(ref wuaDone, u.DeviceName, string.IsNullOrEmpty(err), err);
+                        if (string.IsNullOrEmpty(err)) _wuaInstalledThisSession.Add(u.DeviceName);
                     }
 
                     // Fold in driver package updates from HTTP, or make any Windows
@@ -951,7 +967,7 @@ public partial class MainWindow
                     new ConfirmDialog(this, "Driver Manager",
                         $"Updated {successes.Count} driver(s).\n\n" +
                         $"{actualFailures} driver{(actualFailures > 1 ? "s" : "")} failed to install.",
-                        positiveButton: "OK", icon: ConfirmDialogKind.Warning).ShowDialog();
+                        "OK", null, ConfirmDialogKind.Warning).ShowDialog();
                 }
             });
 
@@ -1130,5 +1146,179 @@ public partial class MainWindow
         // refreshes the view.
         TxtDriverSearch.Text = "";
         TxtDriverSearch.Focus();
+    }
+
+    // ── Updates tab helpers ───────────────────────────────────────────────────
+
+    private void Update_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(DriverUpdate.IsSelected)) return;
+        UpdateUpdateRingCount();
+        UpdateHeaderCheckboxState();
+    }
+
+    private void UpdateUpdateRingCount() =>
+        TxtUpdateRingCount.Text = _driverUpdates.Count(u => u.IsSelected && u.CanUpdate).ToString();
+
+    /// <summary>Ticked when every updatable row is ticked, empty when none is, mixed otherwise.</summary>
+    private void UpdateHeaderCheckboxState()
+    {
+        List<DriverUpdate> rows = _driverUpdates.Where(u => u.CanUpdate).ToList();
+        int ticked = rows.Count(u => u.IsSelected);
+        HeaderCheckAll.IsChecked = ticked == 0 ? false : ticked == rows.Count ? true : null;
+    }
+
+    /// <summary>
+    /// Shows one of the Updates page's states: "idle", "loading", "results"/"complete" or
+    /// "noresults"/"noUpdates".
+    /// </summary>
+    private void SetUpdateUiState(string state)
+    {
+        IdlePanel.Visibility          = state == "idle" ? Visibility.Visible : Visibility.Collapsed;
+        LoadingOverlay.Visibility     = state == "loading" ? Visibility.Visible : Visibility.Collapsed;
+        UpdateResultsPanel.Visibility = state is "results" or "complete" ? Visibility.Visible : Visibility.Collapsed;
+        NoUpdatesPanel.Visibility     = state is "noresults" or "noUpdates" ? Visibility.Visible : Visibility.Collapsed;
+        if (state == "loading") SetUpdateProgress(0);
+    }
+
+    // Callers may pass NaN or more than 100 (see Tick), so the bar gets a clamped value.
+    private void SetUpdateProgress(double pct) =>
+        UpdateProgressBar.Value = double.IsFinite(pct) ? Math.Clamp(pct, 0, 100) : 0;
+
+    private void StartUpdateSpinner() =>
+        UpdateSpinnerRotate.BeginAnimation(RotateTransform.AngleProperty, SpinAnim);
+
+    private void StartUpdateHeaderSpinner()
+    {
+        HeaderSpinner.Visibility = Visibility.Visible;
+        HeaderSpinnerRotate.BeginAnimation(RotateTransform.AngleProperty, SpinAnim);
+    }
+
+    private void StopUpdateSpinner()
+    {
+        UpdateSpinnerRotate.BeginAnimation(RotateTransform.AngleProperty, null);
+        HeaderSpinnerRotate.BeginAnimation(RotateTransform.AngleProperty, null);
+        HeaderSpinner.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>The share of the current install step that is done, shown in the status line.</summary>
+    private IProgress<int> IncrementalStatus => new Progress<int>(pct =>
+        Dispatcher.Invoke(() => TxtInstallStatus.Text = $"Installing… {pct}%"));
+
+    /// <summary>Device names of the vendors whose drivers Windows Update reliably carries.</summary>
+    private static bool DriverMatchesKnownFamily(string deviceName) =>
+        Regex.IsMatch(deviceName, @"\b(Intel|Realtek|NVIDIA|AMD)\b", RegexOptions.IgnoreCase);
+
+    /// <summary>
+    /// A vendor driver name with a model number, e.g. "Contoso Laser 4200 PCL 6"; Microsoft's in-box
+    /// and generic drivers do not qualify.
+    /// </summary>
+    private static bool DriverNameLooksLikeUpdatable(string driverName) =>
+        driverName.Any(char.IsDigit)
+        && !driverName.StartsWith("Microsoft", StringComparison.OrdinalIgnoreCase)
+        && !driverName.StartsWith("Generic", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Installed printer drivers for which the driver store holds a newer package: the package's
+    /// INF (a copy sits in %windir%\INF under its published name) names the driver.
+    /// </summary>
+    private static List<DriverUpdate> GetPrinterUpdatesFromDriverStore()
+    {
+        List<DriverUpdate> updates = [];
+        try
+        {
+            var (exit, stdout, _) = DriverExporter.RunAsync("pnputil", "/enum-drivers /class Printer").GetAwaiter().GetResult();
+            if (exit != 0) return updates;
+            var installed = GetPrinterDrivers();
+            string infDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF");
+            // pnputil prints one block of "Label: value" lines per package, blocks split by blank lines.
+            foreach (string block in Regex.Split(stdout.Replace("\r", ""), @"\n\s*\n"))
+            {
+                string Field(string label) => Regex.Match(block, $@"^{label}:\s*(.+)$", RegexOptions.Multiline).Groups[1].Value.Trim();
+                string published = Field("Published Name");
+                // "Driver Version: 05/06/2021 61.255.4.25274" — the version follows the date.
+                string storeVersion = Field("Driver Version").Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
+                string infPath = Path.Combine(infDir, published);
+                if (published.Length == 0 || !Version.TryParse(storeVersion, out var sv) || !File.Exists(infPath)) continue;
+                string inf = File.ReadAllText(infPath);
+                foreach (var p in installed)
+                {
+                    if (!inf.Contains($"\"{p.Name}\"", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (Version.TryParse(p.Version, out var iv) && sv <= iv) continue;
+                    updates.Add(new DriverUpdate
+                    {
+                        IsSelected       = true,
+                        DeviceName       = p.Name,
+                        Publisher        = Field("Provider Name"),
+                        NewVersion       = storeVersion,
+                        VersionBefore    = p.Version,
+                        InfFileName      = published,
+                        DriverDir        = p.Dir,
+                        DriverOwnedFiles = p.OwnedFiles,
+                        MissingFiles     = p.MissingFiles,
+                        Status           = p.Status,
+                        DriverType       = "Printer",
+                        Source           = UpdateSource.DriverServer,
+                    });
+                }
+            }
+        }
+        catch (Exception ex) { App.Log($"[DriverStore] Printer package scan failed: {ex.Message}"); }
+        return updates;
+    }
+
+    /// <summary>
+    /// Heals every printer driver whose queue is down, without asking: one entry per driver
+    /// touched, with a null error when its queue came back.
+    /// </summary>
+    private static Task<List<(string name, string? err)>> FixPrintersSilentlyAsync() => Task.Run(() =>
+    {
+        List<string> broken = DriverBackupService.GetBrokenPrinters();
+        if (broken.Count == 0) return new List<(string name, string? err)>();
+        DriverBackupService.HealPrinterQueues(broken);
+        HashSet<string> still = DriverBackupService.GetBrokenPrinters().ToHashSet(StringComparer.OrdinalIgnoreCase);
+        return broken.Select(n => (n, still.Contains(n) ? "printer queue still offline" : (string?)null)).ToList();
+    });
+
+    /// <summary>
+    /// The healed printers count as stable only after three all-clear checks one second apart;
+    /// the first check that finds one unresolved is returned.
+    /// </summary>
+    private static DriverBackupService.PrinterHealAssessment VerifyPrintersStable(IEnumerable<string> driverNames)
+    {
+        List<string> names = driverNames.ToList();
+        DriverBackupService.PrinterHealAssessment assessment = DriverBackupService.AssessPrinterHeal(names);
+        for (int pass = 1; pass < 3 && names.Count > 0 && assessment.Unresolved.Count == 0; pass++)
+        {
+            Thread.Sleep(1000);
+            assessment = DriverBackupService.AssessPrinterHeal(names);
+        }
+        if (assessment.Unresolved.Count > 0)
+            App.Log($"[Printer] Not stable: {string.Join(", ", assessment.Unresolved)} ({assessment.Reason})");
+        return assessment;
+    }
+
+    private static string CompletionStmtForCounts(int healedOnline, int driverOnly, int unhealed,
+        string installMethod, bool bindFailure)
+    {
+        string scope = installMethod == "Check Printers" ? "Printer check" : "Driver & printer healing";
+        if (unhealed > 0)
+            return bindFailure
+                ? $"{scope} finished — {unhealed} printer(s) could not be re-linked to their driver"
+                : $"{scope} finished — {unhealed} printer(s) still need attention";
+        if (driverOnly > 0)
+            return $"{scope} finished — {driverOnly} printer driver(s) updated, queue still offline";
+        return $"{scope} complete — {healedOnline} printer(s) online";
+    }
+
+    /// <summary>Types the statement into the status line a few characters at a time.</summary>
+    private static async Task TypeStatus(TextBlock target, string? text)
+    {
+        target.Text = "";
+        foreach (char c in text ?? "")
+        {
+            target.Text += c;
+            await Task.Delay(15);
+        }
     }
 }

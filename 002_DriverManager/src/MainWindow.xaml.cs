@@ -38,7 +38,7 @@ public partial class MainWindow : Window
     private static readonly DoubleAnimation SpinAnim = new(0, 360, new Duration(TimeSpan.FromSeconds(1.2)))
         { RepeatBehavior = RepeatBehavior.Forever };
 
-    private static readonly HashSet<uint> _transientDeviceCodes;
+    private static readonly HashSet<uint> _transientDeviceCodes = [45, 47]; // not connected, prepared for removal
     private bool _hardwareLoaded;
     private Storyboard? _cleanScanSB;
 
