@@ -53,11 +53,10 @@ public partial class MainWindow
         // state or the list shown; the overlay stays open on failure so the message is visible.
         try
         {
-            // Only this one driver name is requested; cached results may be returned since no
-            // refresh is forced. The result is looked up by the same name, so a server reply keyed
-            // differently lands in the empty state.
+            // Only this one driver name is requested. The result is looked up by the same name, so
+            // a server reply keyed differently lands in the empty state.
             var allVersions = await DriverServerClient.GetAllServerVersionsForDriversAsync(
-                _driverServerUrl, new[] { update.DeviceName }, forceRefresh: false);
+                _driverServerUrl, new[] { update.DeviceName }, excludePrinter: false);
 
             SvrDlgLoadingState.Visibility = Visibility.Collapsed;
 

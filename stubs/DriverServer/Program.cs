@@ -9,7 +9,7 @@ public static class Program
     public static void Main(string[] args) => Build(args).Run();
 
     /// <summary>Builds the host without starting it, so tests can start it in-process
-    /// (e.g. with "--urls http://127.0.0.1:0 --Storage DIR --UploadApiKey KEY").</summary>
+    /// (e.g. with "--urls http://127.0.0.1:0 --Storage DIR --Releases DIR --UploadApiKey KEY").</summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -22,11 +22,14 @@ public static class Program
         // Driver packages can be large.
         builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = null);
         builder.Services.Configure<FormOptions>(f => f.MultipartBodyLengthLimit = long.MaxValue);
-        builder.Services.AddSingleton(new DriverStore(
-            Path.GetFullPath(builder.Configuration["Storage"] ?? "data")));
+        var storage = Path.GetFullPath(builder.Configuration["Storage"] ?? "data");
+        builder.Services.AddSingleton(new DriverStore(storage));
+        builder.Services.AddSingleton(new ReportStore(storage));
 
         var app = builder.Build();
         app.MapDriverEndpoints();
+        app.MapReportEndpoints();
+        app.MapAppEndpoints();
         app.MapLicenseEndpoints();
         return app;
     }
