@@ -341,6 +341,7 @@ public partial class MainWindow
             // ── Driver Server packages: disk space, restore point, backup, install, history, summary
             if (serverTargets.Count > 0)
             {
+                FreshlyInstalledVersions.Clear();
                 await RunInstallAsync(restoreMode, serverTargets, [], installMethod);
                 foreach (DriverUpdate s in serverTargets)
                     Tick(ref serverDone, s.DeviceName, FreshlyInstalledVersions.ContainsKey(s.DeviceName));

@@ -58,6 +58,24 @@ public partial class MainWindow
             var allVersions = await DriverServerClient.GetAllServerVersionsForDriversAsync(
                 _driverServerUrl, new[] { update.DeviceName }, excludePrinter: false);
 
+            // A name the server does not list is looked up by the model its download came from, or
+            // else by the device's hardware IDs.
+            if (!allVersions.ContainsKey(update.DeviceName))
+            {
+                if (TryParseDriverServerPath(update.DownloadUrl ?? "", _driverServerUrl,
+                        out var category, out var company, out var driverType, out var model))
+                    allVersions[update.DeviceName] = await DriverServerClient.GetModelVersionsAsync(
+                        _driverServerUrl, category, company, driverType, model);
+                else
+                    foreach (var hwid in GetHardwareIdsFromRegistry(update.DeviceInstanceId))
+                    {
+                        var byHwid = await DriverServerClient.GetServerVersionsByHwidAsync(_driverServerUrl, hwid);
+                        if (byHwid.Count == 0) continue;
+                        allVersions[update.DeviceName] = byHwid;
+                        break;
+                    }
+            }
+
             SvrDlgLoadingState.Visibility = Visibility.Collapsed;
 
             if (!allVersions.TryGetValue(update.DeviceName, out var versions) || versions.Count == 0)

@@ -12,10 +12,13 @@ public sealed class ServerFixture : IAsyncLifetime
 
     public string Url { get; private set; } = "";
 
+    /// <summary>The stand-in's releases folder (its Releases setting).</summary>
+    public string Releases => Path.Combine(_root, "releases");
+
     public async Task InitializeAsync()
     {
         _app = DriverServer.Program.Build(["--urls", "http://127.0.0.1:0",
-            "--Storage", Path.Combine(_root, "storage"), "--UploadApiKey", ApiKey,
+            "--Storage", Path.Combine(_root, "storage"), "--Releases", Releases, "--UploadApiKey", ApiKey,
             "--Logging:LogLevel:Default", "Warning"]);
         await _app.StartAsync();
         Url = _app.Urls.First();
