@@ -43,6 +43,21 @@ public class DriverUpdateRuleTests
         Assert.False(new DriverUpdate { VersionBefore = "1.0", Status = "Error (Code 10)" }.IsNoUpdateFound);
         Assert.False(new DriverUpdate { NewVersion = "1.0", VersionBefore = "1.0", MissingFiles = ["a.dll"] }.IsNoUpdateFound);
     }
+
+    // Shaped like the Windows Update agent's IUpdate, which the row holds as a COM object.
+    public sealed class WindowsUpdateEntry { public string DriverVersion { get; set; } = "3.1"; }
+
+    [Fact]
+    public void ComputeVersionsFillsOnlyTheMissingOfferedVersion()
+    {
+        var row = new DriverUpdate { WuaUpdate = new WindowsUpdateEntry() };
+        row.ComputeVersions();
+        Assert.Equal("3.1", row.NewVersion);
+
+        var known = new DriverUpdate { NewVersion = "2.0", WuaUpdate = new WindowsUpdateEntry() };
+        known.ComputeVersions();
+        Assert.Equal("2.0", known.NewVersion);
+    }
 }
 
 public class DeviceModelRuleTests
