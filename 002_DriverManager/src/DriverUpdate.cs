@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 
 namespace DriverManager;
 
@@ -140,16 +141,24 @@ public class DriverUpdate : INotifyPropertyChanged
         && (string.IsNullOrEmpty(NewVersion) || NewVersion == VersionBefore);
 
     /// <summary>
-    /// Fills the offered version from the Windows Update entry and the installed version from the
-    /// device's registry key, where they are still empty.
+    /// Fills the offered version and date from the Windows Update entry and the installed version
+    /// from the device's registry key, where they are still empty. The agent's driver entry has no
+    /// version of its own: the version ends its title, e.g. "Contoso - Display - 31.0.101.4502".
     /// </summary>
     public void ComputeVersions()
     {
         if (string.IsNullOrEmpty(NewVersion) && WuaUpdate is not null)
-            try { NewVersion = (string?)((dynamic)WuaUpdate).DriverVersion ?? ""; } catch { }
+            try { NewVersion = Regex.Match((string?)((dynamic)WuaUpdate).Title ?? "", @"(\d+(?:\.\d+){1,3})\s*$").Groups[1].Value; } catch { }
+        if (string.IsNullOrEmpty(DriverDate) && WuaUpdate is not null)
+            try { if (((dynamic)WuaUpdate).DriverVerDate is DateTime date) DriverDate = date.ToString("yyyy-MM-dd"); } catch { }
         if (string.IsNullOrEmpty(VersionBefore) && !string.IsNullOrEmpty(DeviceInstanceId))
             VersionBefore = DriverBackupService.GetRegistryDriverVersion(DeviceInstanceId) ?? "";
     }
+
+    /// <summary>A printer package the Windows driver store already holds: no download, installed by driver name.</summary>
+    [JsonIgnore]
+    public bool IsDriverStorePackage => Source == UpdateSource.DriverServer && string.IsNullOrEmpty(DownloadUrl)
+        && !string.IsNullOrEmpty(InfFileName);
 
     [JsonIgnore]
     public bool CanUpdate => IsActionable && UpdateCategory != "Up to Date";

@@ -283,6 +283,7 @@ namespace DriverManager
             // the list.
             if (_detailsUpdate == update) CloseDetailsPanel();
             _driverUpdates.Remove(update);
+            RefreshUpdatesDisplay();
             // Only updates that can still be applied are counted as pending. Rows left over with
             // CanUpdate false produce the "applied or hidden" message.
             var pending = _driverUpdates.Count(u => u.CanUpdate);

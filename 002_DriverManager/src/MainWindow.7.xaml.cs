@@ -44,6 +44,8 @@ public partial class MainWindow : Window
 
             // Persist driver server URL
             SaveDriverServerUrl();
+            TxtServerUrl.Text  = _driverServerUrl;
+            TxtWebsiteUrl.Text = _driverServerUrl.TrimEnd('/') + "/home/";
 
             // Apply: re-run update check so excluded IDs take effect
             _driverUpdates.Clear();
@@ -392,7 +394,8 @@ public partial class MainWindow : Window
         }
         finally
         {
-            Dispatcher.Invoke(() => UpdateUpdatesSummary());
+            // The problem rows above were added after the last refresh, so the page is shown again.
+            Dispatcher.Invoke(() => { RefreshUpdatesDisplay(); UpdateUpdatesSummary(); });
         }
     }
 

@@ -157,6 +157,9 @@ public partial class MainWindow : Window
     private void LoadConfig()
     {
         _driverServerUrl = AppGuardConfig.ReadServerUrl("http://localhost:5050");
+        // The URL saved from Updates → Update settings… wins, as the dialog shows it.
+        string savedUrl = SettingsWindow.ReadSavedServerUrl();
+        if (!string.IsNullOrWhiteSpace(savedUrl)) _driverServerUrl = savedUrl;
         _restorePointMode = AppGuardConfig.ReadRestorePointMode("BeforeInstall");
         _hiddenUpdates = AppGuardConfig.ReadHiddenUpdates();
         if (TxtServerUrl != null) TxtServerUrl.Text = _driverServerUrl;

@@ -11,6 +11,9 @@ public static class Program
     /// <summary>Every update passed through InstallViaWUAWithResultsAsync since the last clear.</summary>
     public static List<DriverUpdate> WuaWithResults { get; } = new();
 
+    /// <summary>True when an install of the last InstallViaWUAWithResultsAsync call asked for a restart.</summary>
+    public static bool RebootRequired { get; private set; }
+
     public static Task<List<DriverUpdate>> ScanWindowsUpdatesAsync() => Task.Run(() =>
     {
         var list = new List<DriverUpdate>();
@@ -22,16 +25,17 @@ public static class Program
             session.ClientApplicationID = "DriverManager";
             dynamic results = session.CreateUpdateSearcher().Search("Type='Driver' AND IsInstalled=0");
 
-            // Hardware ID → instance ID of the installed device reporting it (first device wins).
-            var deviceByHardwareId = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            using (var searcher = new ManagementObjectSearcher("SELECT DeviceID, HardwareID FROM Win32_PnPEntity"))
+            // Hardware ID → instance ID and display name of the installed device reporting it
+            // (first device wins).
+            var deviceByHardwareId = new Dictionary<string, (string Id, string Name)>(StringComparer.OrdinalIgnoreCase);
+            using (var searcher = new ManagementObjectSearcher("SELECT DeviceID, Name, HardwareID FROM Win32_PnPEntity"))
             {
                 foreach (ManagementObject obj in searcher.Get())
                 {
                     string did = obj["DeviceID"]?.ToString() ?? "";
                     if (did.Length == 0 || obj["HardwareID"] is not string[] ids) continue;
                     foreach (var id in ids.Where(id => !string.IsNullOrEmpty(id)))
-                        deviceByHardwareId.TryAdd(id, did);
+                        deviceByHardwareId.TryAdd(id, (did, obj["Name"]?.ToString() ?? ""));
                 }
             }
 
@@ -39,35 +43,35 @@ public static class Program
             for (int i = 0; i < count; i++)
             {
                 dynamic u = results.Updates[i];
-                string title = "", provider = "", version = "", description = "", hardwareId = "", date = "";
+                string title = "", provider = "", description = "", hardwareId = "";
                 long size = 0;
                 // Each property is read on its own, so one that throws leaves only that field empty.
                 try { title = u.Title ?? ""; } catch { }
                 try { provider = u.DriverProvider ?? ""; } catch { }
-                try { version = u.DriverVersion ?? ""; } catch { }
                 try { description = u.Description ?? ""; } catch { }
                 try { hardwareId = u.DriverHardwareID ?? ""; } catch { }
                 try { size = Convert.ToInt64((object?)u.MaxDownloadSize ?? 0L); } catch { }
-                try { if (u.DriverManufacturerDate is DateTime dt) date = dt.ToString("yyyy-MM-dd"); } catch { }
 
-                string instanceId = hardwareId.Length > 0 && deviceByHardwareId.TryGetValue(hardwareId, out var did)
-                    ? did : "";
-                list.Add(new DriverUpdate
+                // The row is named after the device it updates, or after the update where no
+                // installed device reports its hardware ID.
+                (string Id, string Name) device = hardwareId.Length > 0 && deviceByHardwareId.TryGetValue(hardwareId, out var found)
+                    ? found : ("", "");
+                var row = new DriverUpdate
                 {
                     IsSelected       = true,
-                    DeviceName       = title,
+                    DeviceName       = device.Name.Length > 0 ? device.Name : title,
                     Publisher        = provider,
-                    NewVersion       = version,
                     Description      = description,
-                    DriverDate       = date,
                     SizeDisplay      = DriverServerClient.FormatBytes(size),
                     FileSizeBytes    = size,
-                    DeviceInstanceId = instanceId,
-                    VersionBefore    = instanceId.Length > 0 ? DriverBackupService.GetRegistryDriverVersion(instanceId) ?? "" : "",
+                    DeviceInstanceId = device.Id,
                     DriverType       = "NonPrinter",
                     Source           = UpdateSource.WindowsUpdate,
                     WuaUpdate        = u,
-                });
+                };
+                // Offered version and date from the entry, installed version from the device.
+                row.ComputeVersions();
+                list.Add(row);
             }
             App.Log($"[WUA] Scan found {list.Count} driver update(s)");
         }
@@ -86,6 +90,7 @@ public static class Program
         List<DriverUpdate> updates, IProgress<int> status, IProgress<int> progress) => Task.Run(() =>
     {
         var results = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        RebootRequired = false;
         dynamic? session = null;
         int done = 0;
         foreach (var u in updates)
@@ -119,7 +124,10 @@ public static class Program
                 dynamic result = installer.Install();
                 int code = (int)result.ResultCode;
                 if ((bool)result.RebootRequired)
+                {
+                    RebootRequired = true;
                     App.Log($"[WUA] '{u.DeviceName}' requires a reboot");
+                }
                 results[u.DeviceName] = code is 2 or 3 ? "" : $"Windows Update install failed (result code {code}).";
             }
             catch (Exception ex)

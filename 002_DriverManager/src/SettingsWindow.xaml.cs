@@ -22,19 +22,27 @@ public partial class SettingsWindow : Window
         InitializeComponent();
     }
 
-    private void Window_Loaded(object sender, RoutedEventArgs e)
+    /// <summary>
+    /// The URL MainWindow saved, which wins over appguard.json; "" when there is none. An
+    /// unreadable file counts as absent.
+    /// </summary>
+    internal static string ReadSavedServerUrl()
     {
-        // The URL MainWindow saved wins over appguard.json; an unreadable file counts as absent.
-        string savedUrl = "";
         try
         {
             if (File.Exists(PrefsPath))
-                savedUrl = JsonSerializer.Deserialize<ToolsPreferences>(File.ReadAllText(PrefsPath))?.DriverServerUrl ?? "";
+                return JsonSerializer.Deserialize<ToolsPreferences>(File.ReadAllText(PrefsPath))?.DriverServerUrl ?? "";
         }
         catch (Exception ex)
         {
             App.Log($"[Settings] Could not read {PrefsPath}: {ex.Message}");
         }
+        return "";
+    }
+
+    private void Window_Loaded(object sender, RoutedEventArgs e)
+    {
+        string savedUrl = ReadSavedServerUrl();
         TxtDriverServerUrl.Text = string.IsNullOrWhiteSpace(savedUrl) ? AppGuardConfig.ReadServerUrl() : savedUrl;
 
         if ((Owner as MainWindow)?.ExcludedHardwareIds is { } excluded)

@@ -8,7 +8,8 @@ public class DriverUpdateRuleTests
         Assert.Equal("Corrupted", new DriverUpdate { MissingFiles = ["a.dll"], Status = "No Driver" }.UpdateCategory);
         Assert.Equal("No Driver Installed", new DriverUpdate { Status = "No Driver" }.UpdateCategory);
         Assert.Equal("No Driver Installed", new DriverUpdate { Source = UpdateSource.DriverServer }.UpdateCategory);
-        Assert.Equal("Update Available", new DriverUpdate { Source = UpdateSource.WindowsUpdate }.UpdateCategory);
+        // A row that names no source, such as a problem device, is a Windows Update row.
+        Assert.Equal("Update Available", new DriverUpdate().UpdateCategory);
 
         var set = new DriverUpdate { MissingFiles = ["a.dll"], UpdateCategory = "Up to Date" };
         Assert.Equal("Up to Date", set.UpdateCategory);
@@ -44,19 +45,26 @@ public class DriverUpdateRuleTests
         Assert.False(new DriverUpdate { NewVersion = "1.0", VersionBefore = "1.0", MissingFiles = ["a.dll"] }.IsNoUpdateFound);
     }
 
-    // Shaped like the Windows Update agent's IUpdate, which the row holds as a COM object.
-    public sealed class WindowsUpdateEntry { public string DriverVersion { get; set; } = "3.1"; }
+    // Shaped like the Windows Update agent's driver update, which the row holds as a COM object:
+    // it has a title and a driver date, but no version.
+    public sealed class WindowsUpdateEntry
+    {
+        public string Title { get; set; } = "Contoso - Display - 3.1.0.7";
+        public DateTime DriverVerDate { get; set; } = new(2024, 5, 6);
+    }
 
     [Fact]
-    public void ComputeVersionsFillsOnlyTheMissingOfferedVersion()
+    public void ComputeVersionsFillsOnlyTheMissingOfferedVersionAndDate()
     {
         var row = new DriverUpdate { WuaUpdate = new WindowsUpdateEntry() };
         row.ComputeVersions();
-        Assert.Equal("3.1", row.NewVersion);
+        Assert.Equal("3.1.0.7", row.NewVersion);
+        Assert.Equal("2024-05-06", row.DriverDate);
 
-        var known = new DriverUpdate { NewVersion = "2.0", WuaUpdate = new WindowsUpdateEntry() };
+        var known = new DriverUpdate { NewVersion = "2.0", DriverDate = "2023-01-01", WuaUpdate = new WindowsUpdateEntry() };
         known.ComputeVersions();
         Assert.Equal("2.0", known.NewVersion);
+        Assert.Equal("2023-01-01", known.DriverDate);
     }
 }
 
