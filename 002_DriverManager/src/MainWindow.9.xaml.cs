@@ -12,28 +12,18 @@ namespace DriverManager
 {
     public partial class MainWindow : Window
     {
-        // Server installs of the last run that landed: device name → version installed.
-        private Dictionary<string, string> FreshlyInstalledVersions = new(StringComparer.OrdinalIgnoreCase);
-
+        // The run's one summary, shown when the whole install run has ended; the driver list then
+        // reloads once.
         private void ShowInstallSummary(List<DriverUpdateResult> results, bool anySuccess, bool reboot)
         {
             new UpdateSummaryDialog(this, results, reboot).ShowDialog();
             if (anySuccess) LoadDriversAsync();
         }
 
-        // Runs off the UI thread; every UI access goes through the dispatcher.
-        private async Task RunInstallAsync(string restoreMode, List<DriverUpdate> serverTargets,
-            List<DriverUpdate> wuaTargets, string installMethod)
+        // Runs once per install run, before its first install. False when the user stops the run
+        // at the low-disk question.
+        private async Task<bool> PrepareInstallAsync(string restoreMode, List<DriverUpdate> serverTargets)
         {
-            // wuSucceeded starts true so that an exception thrown by the WUA calls leaves it true
-            // with wuDone still 0. The bind loop is then skipped only because of the wuDone > 0
-            // guard.
-            bool wuSucceeded = true;
-            bool reboot = false;
-            int wuDone = 0;
-            var errors = new List<string>();
-            var wuaBindResults = new List<(DriverUpdate Update, bool Bound, string? Error)>();
-
             // ── Free disk space (downloads + extraction + backup) ─────────────
             long totalBytes = serverTargets.Sum(t => t.FileSizeBytes);
             // The check is skipped when no server targets carry a size; Windows Update downloads
@@ -53,10 +43,9 @@ namespace DriverManager
                         string msg = $"Low disk space on {root}\n\n" + $"Needed:    {needed / 1048576} MB\n" + $"Available: {available / 1048576} MB\n\n" + "Continue anyway?";
                         if (Dispatcher.Invoke(() => MessageBox.Show(msg, "Low Disk Space", MessageBoxButton.YesNo, MessageBoxImage.Warning)) == MessageBoxResult.No)
                         {
-                            Dispatcher.Invoke(() => { LoadingOverlay.Visibility = Visibility.Collapsed; });
                             // Cancelling here happens before any restore point, download or
-                            // install, so nothing needs undoing. Only the overlay is hidden.
-                            return;
+                            // install, so nothing needs undoing; the caller ends the run.
+                            return false;
                         }
                     }
                 }
@@ -70,6 +59,22 @@ namespace DriverManager
                 await SystemRestoreService.CreateRestorePointAsync("Driver Manager – Pre-Installation Backup",
                     new Progress<string>(p => Dispatcher.Invoke(() => TxtLoadingDetail.Text = p)));
             }
+            return true;
+        }
+
+        // Runs off the UI thread; every UI access goes through the dispatcher. Returns each
+        // target's outcome and whether a restart is needed, for the run's summary.
+        private async Task<(List<DriverUpdateResult> Results, bool Reboot)> RunInstallAsync(
+            List<DriverUpdate> serverTargets, List<DriverUpdate> wuaTargets, string installMethod)
+        {
+            // wuSucceeded starts true so that an exception thrown by the WUA calls leaves it true
+            // with wuDone still 0. The bind loop is then skipped only because of the wuDone > 0
+            // guard.
+            bool wuSucceeded = true;
+            bool reboot = false;
+            int wuDone = 0;
+            var errors = new List<string>();
+            var wuaBindResults = new List<(DriverUpdate Update, bool Bound, string? Error)>();
 
             // ── Windows Update ────────────────────────────────────────────────
             if (wuaTargets.Count > 0)
@@ -339,22 +344,11 @@ namespace DriverManager
                 });
             }
 
-            // Only server targets whose result is an empty string count as freshly installed; the
-            // dictionary is keyed case-insensitively by device name. Two targets with the same
-            // name differing only in case would make ToDictionary throw.
-            var freshVersions = serverTargets
-                .Where(t => srvResults.TryGetValue(t.DeviceName, out var r) && string.IsNullOrEmpty(r))
-                .ToDictionary(t => t.DeviceName, t => t.NewVersion, StringComparer.OrdinalIgnoreCase);
-
             // Targets with an empty DriverType are left out of the attempt report, although they
             // were still installed above.
             var attempted = serverTargets.Where(t => !string.IsNullOrEmpty(t.DriverType)).ToList();
             if (attempted.Count > 0)
                 ReportUpdateAttemptsAsync(attempted, srvResults);
-
-            int wuBound = wuaBindResults.Count(r => r.Bound);
-            // The summary shows success if at least one driver landed, even when others failed.
-            bool anySuccess = wuBound > 0 || srvDone > 0;
 
             // ── Summary ───────────────────────────────────────────────────────
             var bindLookup = wuaBindResults.ToDictionary(r => r.Update, r => (r.Bound, r.Error));
@@ -385,12 +379,7 @@ namespace DriverManager
                     "Driver Server", ok, ok ? null : error, BuildServerPath(target.DownloadUrl)));
             }
 
-            Dispatcher.Invoke(() =>
-            {
-                // FreshlyInstalledVersions is set on the UI thread before the summary is shown.
-                FreshlyInstalledVersions = freshVersions;
-                ShowInstallSummary(summaryResults, anySuccess, reboot);
-            });
+            return (summaryResults, reboot);
         }
     }
 }

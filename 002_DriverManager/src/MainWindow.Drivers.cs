@@ -353,9 +353,10 @@ public partial class MainWindow
             List<CorruptedDriverReport> driverIssues = new();
             foreach (DriverUpdate t in targets)
             {
-                // A target missing from results counts as success, because err stays null.
+                // A target missing from results counts as success, because err stays null, and so
+                // does an outcome that starts with "Installed".
                 results.TryGetValue(t.DeviceName, out string? err);
-                bool ok = string.IsNullOrEmpty(err);
+                bool ok = string.IsNullOrEmpty(err) || err.StartsWith("Installed");
                 // Starts from the intended version. If the installed version can be read back,
                 // that value replaces it, so VersionAfter reflects what is actually on the
                 // machine.

@@ -68,7 +68,7 @@ public partial class MainWindow
         // A fresh empty collection is bound immediately, so rows from a previous check vanish
         // while the new scan runs.
         _driverUpdates = new System.Collections.ObjectModel.ObservableCollection<DriverUpdate>();
-        UpdatesGrid.ItemsSource = SetupUpdatesView();
+        RefreshUpdatesDisplay();
         TxtUpdateRingIcon.Visibility  = Visibility.Visible;
         TxtUpdateRingCount.Visibility = Visibility.Collapsed;
         TxtUpdateRingCount.Text       = "";
@@ -108,11 +108,12 @@ public partial class MainWindow
             //    Problematic → WUA match, or hardware IDs recognised (Intel/Realtek/Nvidia/AMD).
             //    Store       → driver-name shape filter.
             //    Everything else (audio, HID, printers, displays, camera, etc.) is dropped —
-            //    only System Devices belong in this list.
+            //    only System Devices belong in this list. Updates the user hid stay out.
             List<DriverUpdate> results = problematic
                 .Where(u => !u.IsNoUpdateFound &&
                     (u.WuaUpdate is not null || DriverMatchesKnownFamily(u.DeviceName)))
                 .Concat(storeUpdates.Where(u => DriverNameLooksLikeUpdatable(u.DeviceName)))
+                .Where(u => !_hiddenUpdates.Contains(u.DeviceName))
                 .OrderBy(u => u.CategorySortKey)
                 .ThenBy(u => u.DeviceName)
                 .ToList();
@@ -122,7 +123,7 @@ public partial class MainWindow
             Dispatcher.Invoke(() =>
             {
                 _driverUpdates = new System.Collections.ObjectModel.ObservableCollection<DriverUpdate>(results);
-                UpdatesGrid.ItemsSource = SetupUpdatesView();
+                RefreshUpdatesDisplay();
                 foreach (DriverUpdate u in results) u.PropertyChanged += Update_PropertyChanged;
                 UpdateUpdateRingCount();
                 TxtUpdateRingIcon.Visibility        = Visibility.Collapsed;
@@ -130,10 +131,10 @@ public partial class MainWindow
                 UpdateHeaderCheckboxState();
                 StopUpdateSpinner();
                 BtnCheckUpdates.IsEnabled           = true;
-                // Install buttons are enabled only when at least one row has a WUA update or a
-                // server download URL.
-                BtnUpdateSelected.IsEnabled         = results.Any(u => u.WuaUpdate is not null || !string.IsNullOrEmpty(u.DownloadUrl));
-                BtnUpdateAll.IsEnabled              = results.Any(u => u.WuaUpdate is not null || !string.IsNullOrEmpty(u.DownloadUrl));
+                // Install buttons are enabled only when at least one row has a WUA update, a
+                // server download URL or a driver-store package.
+                BtnUpdateSelected.IsEnabled         = results.Any(u => u.WuaUpdate is not null || !string.IsNullOrEmpty(u.DownloadUrl) || u.IsDriverStorePackage);
+                BtnUpdateAll.IsEnabled              = results.Any(u => u.WuaUpdate is not null || !string.IsNullOrEmpty(u.DownloadUrl) || u.IsDriverStorePackage);
 
                 int wuaCount    = results.Count(u => u.WuaUpdate    is not null);
                 int serverCount = results.Count(u => !string.IsNullOrEmpty(u.DownloadUrl));
@@ -193,7 +194,7 @@ public partial class MainWindow
         // (while we still have the UI thread) and resolve the latest version's
         // DownloadUrl before the background install task starts.
         List<string> needServerCheck = targets
-            .Where(u => u.Source != UpdateSource.WindowsUpdate && string.IsNullOrEmpty(u.DownloadUrl))
+            .Where(u => u.Source != UpdateSource.WindowsUpdate && string.IsNullOrEmpty(u.DownloadUrl) && !u.IsDriverStorePackage)
             .Select(u => u.DeviceName)
             .ToList();
 
@@ -239,11 +240,12 @@ public partial class MainWindow
 
             // If no server target has a DownloadUrl AND there's no WUA target either, bail out
             List<DriverUpdate> stillMissing = targets
-                .Where(u => u.Source != UpdateSource.WindowsUpdate && string.IsNullOrEmpty(u.DownloadUrl))
+                .Where(u => u.Source != UpdateSource.WindowsUpdate && string.IsNullOrEmpty(u.DownloadUrl) && !u.IsDriverStorePackage)
                 .ToList();
-            // Despite its name, this is also true when any target already has a DownloadUrl. The
-            // install goes ahead unless every server target is unresolved and none is installable.
-            bool hasWuaTarget = targets.Any(u => u.Source == UpdateSource.WindowsUpdate || !string.IsNullOrEmpty(u.DownloadUrl));
+            // Despite its name, this is also true when any target already has a DownloadUrl or a
+            // driver-store package. The install goes ahead unless every server target is
+            // unresolved and none is installable.
+            bool hasWuaTarget = targets.Any(u => u.Source == UpdateSource.WindowsUpdate || !string.IsNullOrEmpty(u.DownloadUrl) || u.IsDriverStorePackage);
 
             if (stillMissing.Count > 0 && !hasWuaTarget)
             {
@@ -263,7 +265,8 @@ public partial class MainWindow
         List<DriverUpdate> wuaTargets    = targets.Where(u => u.Source == UpdateSource.WindowsUpdate &&
                                                              u.WuaUpdate is not null).ToList();
         // WUA targets without a WuaUpdate object, and non-WUA targets whose source is not
-        // DriverServer, fall into neither list and are not installed.
+        // DriverServer, fall into neither list and are not installed. Server targets include the
+        // printer packages the driver store already holds.
         List<DriverUpdate> serverTargets = targets.Where(u => u.Source == UpdateSource.DriverServer).ToList();
 
         // Printers use a granular step (~100/total) reserved out of the 98% main bar.
@@ -304,16 +307,17 @@ public partial class MainWindow
             int printerDone = 0;
             double wuaBase = 0;
 
-            // Tick updates the outcome map and the ring for one finished item. The last result
-            // recorded for a name wins. Counters are local to this task, so ref access happens
-            // without locking.
+            // Tick updates the outcome map and the ring for one finished item. A failure recorded
+            // for a name stands; a later pass cannot turn it into a success. Counters are local to
+            // this task, so ref access happens without locking.
             void Tick(ref int counter, string name, bool ok, string? err = null)
             {
                 counter++;
                 int count = counter;
                 // Outcome values start with "Installed" on success. Later passes test that prefix,
                 // so any other wording counts as a failure.
-                results[name] = ok ? "Installed" : err ?? "failed";
+                if (!results.TryGetValue(name, out string? recorded) || recorded.StartsWith("Installed"))
+                    results[name] = ok ? "Installed" : err ?? "failed";
                 // Runs synchronously on the UI thread. When Tick is called from code already on
                 // the UI thread, Invoke runs the delegate inline.
                 Dispatcher.Invoke(() =>
@@ -338,14 +342,80 @@ public partial class MainWindow
                 });
             }
 
-            // ── Driver Server packages: disk space, restore point, backup, install, history, summary
-            if (serverTargets.Count > 0)
+            // ── Disk space and restore point, once for the whole run ──────────
+            if (!await PrepareInstallAsync(restoreMode, serverTargets))
             {
-                FreshlyInstalledVersions.Clear();
-                await RunInstallAsync(restoreMode, serverTargets, [], installMethod);
-                foreach (DriverUpdate s in serverTargets)
-                    Tick(ref serverDone, s.DeviceName, FreshlyInstalledVersions.ContainsKey(s.DeviceName));
+                // "No" at the low-disk question ends the run before anything is installed.
+                Dispatcher.Invoke(() =>
+                {
+                    StopUpdateSpinner();
+                    TxtInstallStatus.Text       = "";
+                    BtnCheckUpdates.IsEnabled   = true;
+                    BtnUpdateSelected.IsEnabled = true;
+                    BtnUpdateAll.IsEnabled      = true;
+                    SetUpdateUiState("results");
+                    UpdateUpdateRingCount();
+                });
+                return;
             }
+
+            // Every target's outcome and whether a restart is needed, for the one summary at the end.
+            List<DriverUpdateResult> summary = [];
+            bool reboot = false;
+
+            // One Rollback → History entry for an install that RunInstallAsync does not record.
+            void History(DriverUpdate u, string? err, string source) => UpdateHistoryService.AppendEntry(new UpdateHistoryEntry
+            {
+                DriverName    = u.DeviceName,
+                VersionBefore = u.VersionBefore,
+                VersionAfter  = err is null ? u.NewVersion : u.VersionBefore,
+                DriverType    = source == "WindowsUpdate" ? source : u.DriverType,
+                InstalledAt   = DateTime.Now,
+                Source        = source,
+                Success       = err is null,
+                Error         = err,
+                InstallMethod = installMethod,
+            });
+
+            // A printer package the driver store already holds, installed by driver name.
+            async Task StoreInstallAsync(DriverUpdate u, IProgress<int> status, DriverServerDialog dialog)
+            {
+                string? err = await DriverServerClient.InstallPrinterDriverFromStoreAsync(
+                    u, status, new Progress<int>(pct => dialog.SizeText = pct >= 0 ? $"{pct}% complete" : ""), dialog);
+                Tick(ref printerDone, u.DeviceName, err is null, err);
+                History(u, err, "DriverStore");
+            }
+
+            // Driver Server packages go through RunInstallAsync (backup, install, version
+            // read-back, history, attempt report); driver-store packages are installed by name.
+            async Task InstallPackagesAsync(List<DriverUpdate> rows)
+            {
+                var (done, needsReboot) = await RunInstallAsync(rows.Where(u => !u.IsDriverStorePackage).ToList(), [], installMethod);
+                reboot |= needsReboot;
+                summary.AddRange(done);
+                foreach (DriverUpdateResult r in done)
+                    Tick(ref serverDone, r.DriverName, r.Success, r.Error);
+                List<DriverUpdate> store = rows.Where(u => u.IsDriverStorePackage).ToList();
+                if (store.Count == 0) return;
+                await Dispatcher.Invoke(async () =>
+                {
+                    DriverServerDialog dialog = new() { Owner = this };
+                    dialog.Show();
+                    foreach (DriverUpdate u in store)
+                        await StoreInstallAsync(u, IncrementalStatus, dialog);
+                    dialog.Close();
+                });
+            }
+
+            // Count printers that actually hit an error (union of both sources).
+            List<DriverUpdate> printerTargets = targets
+                .Where(u => u.DriverType == "Printer" &&
+                       (u.Status?.StartsWith("Corrupted") == true ||
+                        u.Status?.StartsWith("Printer Offline") == true))
+                .ToList();
+
+            // ── Driver Server and driver-store packages; flagged printers wait for Phase A ──
+            await InstallPackagesAsync(serverTargets.Where(u => !printerTargets.Contains(u)).ToList());
 
             // ── WUA driver updates ────────────────────────────────────────────
             List<DriverUpdate> wuaUpdates = wuaTargets.Where(u => u.WuaUpdate is not null).ToList();
@@ -387,11 +457,14 @@ public partial class MainWindow
                     var wuaResults = await Program.InstallViaWUAWithResultsAsync(
                         wuaUpdates, IncrementalStatus, wuaProgress);
 
+                    reboot |= Program.RebootRequired;
+
                     // Per-driver outcome
                     foreach (DriverUpdate u in wuaUpdates)
                     {
                         wuaResults.TryGetValue(u.DeviceName, out string? err);
                         Tick(ref wuaDone, u.DeviceName, string.IsNullOrEmpty(err), err);
+                        History(u, string.IsNullOrEmpty(err) ? null : err, "WindowsUpdate");
                         if (string.IsNullOrEmpty(err)) _wuaInstalledThisSession.Add(u.DeviceName);
                     }
 
@@ -480,13 +553,6 @@ public partial class MainWindow
             // With driverPhaseEnd = 90, printers own the final 10 percentage points.
             double printerBandWidth  = 100 - driverPhaseEnd;
 
-            // Count printers that actually hit an error (union of both sources).
-            List<DriverUpdate> printerTargets = targets
-                .Where(u => u.DriverType == "Printer" &&
-                       (u.Status?.StartsWith("Corrupted") == true ||
-                        u.Status?.StartsWith("Printer Offline") == true))
-                .ToList();
-
             HashSet<string> healedNames = [];
 
             // The printers-only sweep runs when nothing is flagged. Note that a leftover "else if"
@@ -571,6 +637,9 @@ public partial class MainWindow
                 System.Threading.Thread.Sleep(5000);
 
                 // ── Phase B: driver installs (freezes the UI via blocking p/invoke) ───────
+                // Flagged printers with a server or driver-store package are installed here, once.
+                await InstallPackagesAsync(serverTargets.Where(printerTargets.Contains).ToList());
+
                 double driverStepSize = wuaUpdates.Count > 0 || httpUpdates.Count > 0
                     ? (int)Math.Ceiling((Program.WuaWithResults.Count +
                                         (httpUpdates.Count > 0 ? httpUpdates.Count : 0)) * 2.0)
@@ -639,20 +708,15 @@ public partial class MainWindow
                         }
                         else if (printerTargets.Count > 0)
                         {
-                            // No WUA or HTTP updates — try to find and install printer drivers from driver store
-                            foreach (DriverUpdate u in printerTargets)
+                            // No WUA or HTTP updates — try to find and install printer drivers from
+                            // driver store (those with a package were installed above)
+                            foreach (DriverUpdate u in printerTargets.Where(p => !serverTargets.Contains(p)))
                             {
                                 installProgress.Status   = $"Searching driver store for: {u.DeviceName}";
                                 installProgress.Progress = $"{wuaDone + 1} / {driversToInstall} driver(s)…";
                                 installProgress.UpdateLayout();
 
-                                await DriverServerClient.InstallPrinterDriverFromStoreAsync(
-                                    u, streamProgress, new Progress<int>(pct =>
-                                    {
-                                        installProgress.SizeText  = pct >= 0 ? $"{pct}% complete" : "";
-                                        installProgress.UpdateLayout();
-                                    }),
-                                    installProgress);
+                                await StoreInstallAsync(u, streamProgress, installProgress);
                             }
                         }
 
@@ -682,8 +746,9 @@ public partial class MainWindow
                 // outside that set are left alone.
                 DriverBackupService.VerifyAndHealPrinters(healedNames);
 
-                // Every flagged printer is ticked as a success without checking its result. Real
-                // health is re-read from the printer store below.
+                // Every flagged printer is ticked as a success without checking its result; a
+                // failure its install recorded stands (see Tick). Real health is re-read from the
+                // printer store below.
                 foreach (DriverUpdate u in printerTargets)
                     Tick(ref printerDone, u.DeviceName, true);
             }
@@ -749,7 +814,11 @@ public partial class MainWindow
 
             // Record the outcome of every install attempt so the Driver Server can see which
             // devices can't self-update (so flag one out) instead of it being implied by silence.
-            await ReportUpdateAttemptsAsync(targets, results);
+            // RunInstallAsync already reported the server packages it installed.
+            List<DriverUpdate> otherOutcomes = targets
+                .Where(t => results.ContainsKey(t.DeviceName) && (t.Source != UpdateSource.DriverServer || t.IsDriverStorePackage))
+                .ToList();
+            await ReportUpdateAttemptsAsync(otherOutcomes, results);
 
             // ── Printers: three consecutive all-clear verifies 1s apart before done ──
             // A single verify can pass and still flicker offline moments later
@@ -956,7 +1025,7 @@ public partial class MainWindow
                 BtnUpdateAll.IsEnabled              = _driverUpdates.Any(u => !u.IsNoUpdateFound);
                 StopUpdateSpinner();
 
-                UpdatesGrid.ItemsSource = SetupUpdatesView();
+                RefreshUpdatesDisplay();
 
                 int fixed_ = healedOnline.Count;
 
@@ -980,8 +1049,8 @@ public partial class MainWindow
             string integrityUser = System.Environment.UserName;
             foreach (DriverUpdate t in targets)
             {
-                // Only successful installs that have a device instance ID are re-reported here.
-                // This is a second attempt report for them in the same batch.
+                // Only successful installs that have a device instance ID are reported healthy
+                // here; their attempt report was sent above.
                 if (!results.TryGetValue(t.DeviceName, out string status) ||
                     !status.StartsWith("Installed", StringComparison.OrdinalIgnoreCase) ||
                     string.IsNullOrWhiteSpace(t.DeviceInstanceId))
@@ -993,17 +1062,6 @@ public partial class MainWindow
                 string intVersionAfter = status.StartsWith("Installed (was ")
                     ? t.NewVersion
                     : t.VersionAfter ?? t.NewVersion;
-
-                await DriverServerClient.ReportUpdateAttemptAsync(serverUrlSnap, new DriverUpdateAttemptReport
-                {
-                    AppHash       = appHash,
-                    DriverName    = t.DeviceName,
-                    DriverType    = t.DriverType,
-                    LastResult    = "Success",
-                    VersionBefore = t.VersionBefore,
-                    VersionAfter  = intVersionAfter,
-                    UpdateSource  = "DriverServer",
-                });
 
                 var heal = await DriverServerClient.ReportHealthyDriversAsync(
                     serverUrlSnap,
@@ -1047,6 +1105,12 @@ public partial class MainWindow
             if (issueFlags.Count > 0)
                 await DriverServerClient.ReportIssueFlagsAsync(serverUrlSnap, appHash, issueFlags);
 
+            // The run's one summary: RunInstallAsync's server rows, then every other target's outcome.
+            summary.AddRange(otherOutcomes.Select(t => new DriverUpdateResult(t.DeviceName, t.VersionBefore, t.NewVersion,
+                wuaTargets.Contains(t) ? "Windows Update" : "Driver Server",
+                results[t.DeviceName].StartsWith("Installed"),
+                results[t.DeviceName].StartsWith("Installed") ? null : results[t.DeviceName])));
+
             Dispatcher.Invoke(() =>
             {
                 StatusWindow.ShowStatus(this, stmt);
@@ -1063,6 +1127,7 @@ public partial class MainWindow
                             TxtInstallStatus.Text = "Ready";
                     });
                 });
+                ShowInstallSummary(summary, summary.Any(r => r.Success), reboot);
             });
         });
     }
@@ -1136,9 +1201,8 @@ public partial class MainWindow
         BtnClearSearch.Visibility = string.IsNullOrEmpty(_driverSearchTerm)
             ? Visibility.Collapsed
             : Visibility.Visible;
-        // Refresh re-runs DriverSearchFilter on the default view, which is the same one bound by
-        // SetupUpdatesView.
-        CollectionViewSource.GetDefaultView(_driverUpdates).Refresh();
+        // The page and the pager are worked out again from the rows that match the new term.
+        RefreshUpdatesDisplay();
     }
 
     private void BtnClearSearch_Click(object sender, RoutedEventArgs e)
