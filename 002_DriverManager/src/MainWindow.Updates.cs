@@ -133,8 +133,9 @@ public partial class MainWindow
                 BtnCheckUpdates.IsEnabled           = true;
                 // Install buttons are enabled only when at least one row has a WUA update, a
                 // server download URL or a driver-store package.
-                BtnUpdateSelected.IsEnabled         = results.Any(u => u.WuaUpdate is not null || !string.IsNullOrEmpty(u.DownloadUrl) || u.IsDriverStorePackage);
-                BtnUpdateAll.IsEnabled              = results.Any(u => u.WuaUpdate is not null || !string.IsNullOrEmpty(u.DownloadUrl) || u.IsDriverStorePackage);
+                bool installable = results.Any(u => u.WuaUpdate is not null || !string.IsNullOrEmpty(u.DownloadUrl) || u.IsDriverStorePackage);
+                BtnUpdateSelected.IsEnabled         = installable;
+                BtnUpdateAll.IsEnabled              = installable;
 
                 int wuaCount    = results.Count(u => u.WuaUpdate    is not null);
                 int serverCount = results.Count(u => !string.IsNullOrEmpty(u.DownloadUrl));
@@ -1106,10 +1107,12 @@ public partial class MainWindow
                 await DriverServerClient.ReportIssueFlagsAsync(serverUrlSnap, appHash, issueFlags);
 
             // The run's one summary: RunInstallAsync's server rows, then every other target's outcome.
-            summary.AddRange(otherOutcomes.Select(t => new DriverUpdateResult(t.DeviceName, t.VersionBefore, t.NewVersion,
-                wuaTargets.Contains(t) ? "Windows Update" : "Driver Server",
-                results[t.DeviceName].StartsWith("Installed"),
-                results[t.DeviceName].StartsWith("Installed") ? null : results[t.DeviceName])));
+            foreach (DriverUpdate t in otherOutcomes)
+            {
+                bool ok = results[t.DeviceName].StartsWith("Installed");
+                summary.Add(new DriverUpdateResult(t.DeviceName, t.VersionBefore, t.NewVersion,
+                    wuaTargets.Contains(t) ? "Windows Update" : "Driver Server", ok, ok ? null : results[t.DeviceName]));
+            }
 
             Dispatcher.Invoke(() =>
             {
