@@ -399,7 +399,7 @@ namespace DriverManager
                     if (obj["Speed"]    is uint  spd) { if (spd > maxSpeed) maxSpeed = spd; }
                     // Only the first module that reports a memory type sets the Type row; mixed
                     // modules are not shown separately.
-                    if (obj["SMBIOSMemoryType"] is ushort t && type == "—")
+                    if (obj["SMBIOSMemoryType"] is uint t && type == "—")
                         type = t switch { 20 => "DDR", 21 => "DDR2", 24 => "DDR3", 26 => "DDR4", 34 => "DDR5", _ => $"Type {t}" };
                     count++;
                 }

@@ -31,6 +31,12 @@ public static class Program
         app.MapReportEndpoints();
         app.MapAppEndpoints();
         app.MapLicenseEndpoints();
+        // Stand-in for the product's website, opened by Visit Website, Upgrade Now, Buy Now and the
+        // licence window's Buy Full License: one plain page, no prices and no purchase.
+        app.MapGet("/home/", () => Results.Content(
+            "<!DOCTYPE html><html><head><title>DriverManager</title></head><body><h1>DriverManager</h1>" +
+            "<p>Stand-in for the product's website.</p><h2 id=\"pricing\">Pricing</h2>" +
+            "<p>No prices and no purchase on this stand-in.</p></body></html>", "text/html"));
         return app;
     }
 }
