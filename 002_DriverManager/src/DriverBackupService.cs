@@ -319,7 +319,7 @@ public static class DriverBackupService
             progress?.Report("Stopping Print Spooler…");
             await RunNetCommandAsync("stop spooler");
 
-            int filesCopied = 0;
+            int filesCopied = 0, filesFailed = 0;
             try
             {
                 foreach (var file in Directory.GetFiles(backup.BackupDir))
@@ -331,7 +331,7 @@ public static class DriverBackupService
                         File.Copy(file, Path.Combine(backup.OriginalDir, name), overwrite: true);
                         filesCopied++;
                     }
-                    catch (Exception ex) { App.Log($"[DriverBackup] Restore skipped '{name}': {ex.Message}"); }
+                    catch (Exception ex) { filesFailed++; App.Log($"[DriverBackup] Restore skipped '{name}': {ex.Message}"); }
                 }
                 App.Log($"[DriverBackup] Restored {filesCopied} file(s) to '{backup.OriginalDir}'");
 
@@ -368,6 +368,8 @@ public static class DriverBackupService
                 await RunNetCommandAsync("start spooler");
             }
 
+            if (filesFailed > 0)
+                throw new IOException($"{filesFailed} file(s) could not be restored to '{backup.OriginalDir}'.");
             progress?.Report($"'{backup.DriverName}' restored successfully.");
             return true;
         }

@@ -58,7 +58,7 @@ public static class DriverInstaller
             {
                 ".zip" => await InstallFromZipAsync(downloadedPath, tempDir, update, progress, ct),
                 ".cab" => await InstallFromCabAsync(downloadedPath, tempDir, update, progress, ct),
-                ".inf" => (await RunPnpUtilAsync(downloadedPath, update, progress, ct), "INF install"),
+                ".inf" => await InstallFromInfAsync(downloadedPath, tempDir, tempDir, update, progress, ct),
                 ".exe" => await InstallFromExeAsync(downloadedPath, tempDir, update, progress, ct),
                 _ => throw new InvalidOperationException(
                     $"Unsupported driver package type '{ext}'. Upload a .zip, .exe, .inf, or .cab file.")
@@ -103,7 +103,11 @@ public static class DriverInstaller
         };
         using var proc = System.Diagnostics.Process.Start(psi)
             ?? throw new InvalidOperationException("Failed to launch expand.exe.");
+        var stdout = await proc.StandardOutput.ReadToEndAsync(ct);
+        var stderr = await proc.StandardError.ReadToEndAsync(ct);
         await proc.WaitForExitAsync(ct);
+        if (proc.ExitCode != 0)
+            throw new InvalidOperationException($"expand.exe exited with code {proc.ExitCode}.\n{stdout.Trim()}\n{stderr.Trim()}".TrimEnd());
 
         return await InstallFromDirAsync(expandDir, tempDir, update, progress, ct);
     }
@@ -206,7 +210,7 @@ public static class DriverInstaller
     }
 
     // -----------------------------------------------------------------------
-    // Core INF installer — shared by ZIP, CAB, and INF-inside-EXE paths
+    // Core INF installer — shared by ZIP, CAB, bare INF, and INF-inside-EXE paths
     // -----------------------------------------------------------------------
     private static async Task<(bool rebootRequired, string technique)> InstallFromInfAsync(
         string infPath, string filesDir, string tempDir, DriverUpdate update,
@@ -339,6 +343,8 @@ public static class DriverInstaller
         using var proc = System.Diagnostics.Process.Start(psi);
         if (proc != null)
         {
+            await proc.StandardOutput.ReadToEndAsync(ct);
+            await proc.StandardError.ReadToEndAsync(ct);
             await proc.WaitForExitAsync(ct);
             if (proc.ExitCode == 0 && Directory.GetFiles(cabDir, "*", SearchOption.AllDirectories).Length > 0)
             {
@@ -774,7 +780,7 @@ public static class DriverInstaller
         var ps1 = Path.Combine(Path.GetTempPath(), $"reg_drv_{Guid.NewGuid():N}.ps1");
         await File.WriteAllTextAsync(ps1,
             $"Add-PrinterDriver -Name '{escapedName}' -InfPath '{escapedPath}' " +
-            $"-PrinterEnvironment 'Windows x64' -ErrorAction SilentlyContinue",
+            $"-PrinterEnvironment 'Windows x64' -ErrorAction Stop",
             ct);
         try
         {
@@ -792,6 +798,8 @@ public static class DriverInstaller
             var stderr = await proc.StandardError.ReadToEndAsync(ct);
             await proc.WaitForExitAsync(ct);
             App.Log($"[DriverInstaller] Add-PrinterDriver exit={proc.ExitCode}{(string.IsNullOrWhiteSpace(stderr) ? "" : " err=" + stderr.Trim())}");
+            if (proc.ExitCode != 0)
+                throw new InvalidOperationException($"Could not register '{driverName}' with the print spooler.\n{stderr.Trim()}");
         }
         finally { try { File.Delete(ps1); } catch { } }
     }
@@ -1251,7 +1259,7 @@ try {
 
             var ring = new System.Collections.Generic.List<string>(maxLines + 1);
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var sr = new StreamReader(fs, System.Text.Encoding.Unicode, detectEncodingFromByteOrderMarks: true))
+            using (var sr = new StreamReader(fs, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
             {
                 string? line;
                 while ((line = sr.ReadLine()) != null)

@@ -107,8 +107,13 @@ public class DriverUpdate : INotifyPropertyChanged
         // An explicitly set category wins; otherwise it is recomputed on every read from current
         // fields, without change notification.
         get => _updateCategory ?? DeriveCategory();
-        // CategorySortKey depends on this value, so both are raised to keep grouping in sync.
-        set { _updateCategory = value; OnPropertyChanged(nameof(UpdateCategory)); OnPropertyChanged(nameof(CategorySortKey)); }
+        // CategorySortKey, CanUpdate and NewVersionDisplay depend on this value, so all are raised
+        // to keep grouping and the bound row in sync.
+        set
+        {
+            _updateCategory = value; OnPropertyChanged(nameof(UpdateCategory)); OnPropertyChanged(nameof(CategorySortKey));
+            OnPropertyChanged(nameof(CanUpdate)); OnPropertyChanged(nameof(NewVersionDisplay));
+        }
     }
 
     private string DeriveCategory()

@@ -568,6 +568,7 @@ namespace DriverManager
         {
             // The backup the dialog is showing is remembered, so other handlers can act on it.
             _svrVerDialogBackup = backup;
+            int request = ++_svrVerDialogRequest;
             TxtSvrDlgDriverName.Text  = backup.DriverName;
             TxtSvrDlgInstalledVer.Text = string.IsNullOrEmpty(backup.CurrentInstalledVersion) ? "—" : backup.CurrentInstalledVersion;
             SvrDlgCountBadge.Visibility    = Visibility.Collapsed;
@@ -584,6 +585,7 @@ namespace DriverManager
                 var results = await DriverServerClient.GetAllServerVersionsForDriversAsync(
                     _driverServerUrl, [backup.DriverName], false);
 
+                if (request != _svrVerDialogRequest) return;
                 SvrDlgLoadingState.Visibility = Visibility.Collapsed;
 
                 if (!results.TryGetValue(backup.DriverName, out var list) || list.Count == 0)
@@ -616,6 +618,7 @@ namespace DriverManager
                     child.Opacity = 0;
                     child.BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, new Duration(TimeSpan.FromMilliseconds(200))));
                     await Task.Delay(35);
+                    if (request != _svrVerDialogRequest) return;
                 }
             }
             catch (Exception ex)

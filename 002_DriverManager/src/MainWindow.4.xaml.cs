@@ -243,7 +243,7 @@ namespace DriverManager
                 var copyVal = value; // capture for closure
                 row.MouseLeftButtonUp += (_, _) =>
                 {
-                    try { Clipboard.SetText(copyVal); } catch { }
+                    try { Clipboard.SetText(copyVal); } catch { return; }
                     // Visual flash: briefly turn value text blue then restore
                     val.Foreground = new SolidColorBrush(Color.FromRgb(2, 136, 209));
                     var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };

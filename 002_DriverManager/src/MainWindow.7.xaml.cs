@@ -50,9 +50,9 @@ public partial class MainWindow : Window
             // Apply: re-run update check so excluded IDs take effect
             _driverUpdates.Clear();
             RefreshUpdatesDisplay();
-            // The check is fire-and-forget. Its own catch and finally blocks deal with errors and
-            // the summary.
-            _ = CheckUpdatesAsync();
+            // The check is fire-and-forget on a pool thread, so the Windows Update search does not
+            // freeze the window. Its own catch and finally blocks deal with errors and the summary.
+            _ = Task.Run(CheckUpdatesAsync);
         }
     }
 
@@ -396,6 +396,8 @@ public partial class MainWindow : Window
         {
             // The problem rows above were added after the last refresh, so the page is shown again.
             Dispatcher.Invoke(() => { RefreshUpdatesDisplay(); UpdateUpdatesSummary(); });
+            if ((updateError?.Message ?? wuError ?? serverError) is string error)
+                Dispatcher.Invoke(() => TxtUpdatesSummary.Text += $" — check incomplete: {error}");
         }
     }
 

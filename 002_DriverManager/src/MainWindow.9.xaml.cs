@@ -319,11 +319,11 @@ namespace DriverManager
                     }
                 }
 
-                // The counter keeps going on both success and failure, so the progress figure
-                // reaches the total. For example, with 2 WU updates bound and 3 server targets,
-                // the last update reads "5 of 5 processed".
+                // The counter keeps going on both success and failure, and every Windows Update
+                // target was attempted above, so the progress figure reaches the total. For example,
+                // with 2 WU updates and 3 server targets, the last update reads "5 of 5 processed".
                 processed++;
-                int ringVal = wuDone + processed;
+                int ringVal = wuaTargets.Count + processed;
                 Dispatcher.Invoke(() => TxtLoadingDetail.Text = $"{ringVal} of {wuaTargets.Count + serverTargets.Count} processed");
             }
 

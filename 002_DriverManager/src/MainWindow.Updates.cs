@@ -677,8 +677,8 @@ public partial class MainWindow
 
                         if (wuaUpdates.Count > 0 || httpUpdates.Count > 0)
                         {
-                            // WUA or HTTP updates available
-                            foreach (DriverUpdate c in wuaUpdates)
+                            // WUA or HTTP updates available; rows Windows Update installed above are skipped
+                            foreach (DriverUpdate c in wuaUpdates.Where(u => !_wuaInstalledThisSession.Contains(u.DeviceName)))
                             {
                                 installProgress.Status   = $"Downloading: {c.DeviceName}";
                                 installProgress.Progress = $"{wuaDone + 1} / {driversToInstall} driver(s)…";
@@ -771,7 +771,8 @@ public partial class MainWindow
 
             // Human-readable target name per device, for the summary
             Dictionary<string, DriverUpdate> targetByName = new(
-                targets.Select(t => new KeyValuePair<string, DriverUpdate>(t.DeviceName, t)),
+                targets.DistinctBy(t => t.DeviceName, StringComparer.OrdinalIgnoreCase)
+                    .Select(t => new KeyValuePair<string, DriverUpdate>(t.DeviceName, t)),
                 StringComparer.OrdinalIgnoreCase);
 
             // Every successfully-installed report gets a DriverIssue submission after
@@ -905,6 +906,8 @@ public partial class MainWindow
                 {
                     ["FQDN"]         = machineFqdn,
                     ["UserName"]     = machineUser,
+                    ["DeviceInstanceId"] = instanceId,
+                    ["DriverName"]   = devName,
                     ["InstanceKeys"] = serverReportedHealthy.Contains(instanceId)
                                            ? System.Text.Json.Nodes.JsonValue.Create(null as string)
                                            : System.Text.Json.Nodes.JsonValue.Create(note),
@@ -977,12 +980,12 @@ public partial class MainWindow
             {
                 List<DriverUpdate> driverTargets = targets.Where(u => u.DriverType != "Printer").ToList();
 
-                // Switch arms are evaluated in order, so an "Update Selected" run with exactly one
-                // non-printer target always gets the first message.
+                // Switch arms are evaluated in order, so an "Update Selected" run whose one target
+                // is a printer gets the first message.
                 stmt = installMethod switch
                 {
                     "Check Printers" => "No printer driver issues found",
-                    "Update Selected" when driverTargets.Count == 1 => "Only your Printer needs healing driver",
+                    "Update Selected" when driverTargets.Count == 0 && allPrinterTargets.Count == 1 => "Only your Printer needs healing driver",
                     "Update Selected" when printerTargets.Count == 0 => "Driver healing complete",
                     "Update Selected" when driverTargets.Count == 0 => "Printer driver healing complete",
                     _ when printerTargets.Count == 0 => "Driver healing complete",
@@ -1028,10 +1031,10 @@ public partial class MainWindow
 
                 RefreshUpdatesDisplay();
 
-                int fixed_ = healedOnline.Count;
+                int fixed_ = failures.Count(healedOnline.Contains);
 
-                // Suppress the warning dialog when every printer was healed (fixed = failures.Count);
-                // surface it only when at least one printer or driver truly failed.
+                // Suppress the warning dialog when every failure is a printer healed online since
+                // (fixed = failures.Count); surface it only when a printer or driver truly failed.
                 if (failures.Count > 0 && fixed_ < failures.Count)
                 {
                     int actualFailures = failures.Count - fixed_;
@@ -1057,12 +1060,9 @@ public partial class MainWindow
                     string.IsNullOrWhiteSpace(t.DeviceInstanceId))
                     continue;
 
-                // For outcomes starting with "Installed (was " the target version is used.
-                // Otherwise the row's VersionAfter is used, which at this point holds the interim
+                // The target version is reported: the row's VersionAfter holds the interim
                 // "Updating…" text set above.
-                string intVersionAfter = status.StartsWith("Installed (was ")
-                    ? t.NewVersion
-                    : t.VersionAfter ?? t.NewVersion;
+                string intVersionAfter = t.NewVersion;
 
                 var heal = await DriverServerClient.ReportHealthyDriversAsync(
                     serverUrlSnap,
@@ -1091,9 +1091,8 @@ public partial class MainWindow
             // token out across the whole flag set (wrong paths → Try Fix fail).
             foreach (System.Text.Json.Nodes.JsonObject flag in issueFlags)
             {
-                // InstanceKeys holds the note string, not an instance ID, so a lookup by instance
-                // ID matches only when the two strings coincide.
-                string? inst = flag["InstanceKeys"]?.ToString();
+                // The flag's device instance ID picks the variant that replaces its note.
+                string? inst = flag["DeviceInstanceId"]?.ToString();
                 if (inst is null)
                     continue;
                 if (integrityReplacements.TryGetValue(inst, out string? replacement))

@@ -22,6 +22,8 @@ public partial class MainWindow : Window
 {
     private bool _fullScanDone = false;
     private DriverBackupInfo? _svrVerDialogBackup;
+    // Counts the server-version dialog's openings; a load whose number is no longer current stops.
+    private int _svrVerDialogRequest;
     private UpdateHistoryEntry? _histDetailEntry;
 
     private const bool _autoUploadEnabled = false;

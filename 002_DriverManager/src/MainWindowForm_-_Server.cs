@@ -18,6 +18,7 @@ public partial class MainWindow
         // Cleared on every open so state from a previously shown driver cannot carry into this
         // one.
         _svrVerDialogBackup = null;
+        int request = ++_svrVerDialogRequest;
 
         TxtSvrDlgDriverName.Text = update.DeviceName;
 
@@ -49,8 +50,9 @@ public partial class MainWindow
         SvrDlgList.Children.Clear();
         SvrVerDialogOverlay.Visibility = Visibility.Visible;
 
-        // Every path past this point ends with the loading panel collapsed and either the empty
-        // state or the list shown; the overlay stays open on failure so the message is visible.
+        // Every path past this point, unless the dialog is reopened meanwhile, ends with the loading
+        // panel collapsed and either the empty state or the list shown; the overlay stays open on
+        // failure so the message is visible.
         try
         {
             // Only this one driver name is requested. The result is looked up by the same name, so
@@ -76,6 +78,8 @@ public partial class MainWindow
                     }
             }
 
+            // The dialog was reopened for another driver meanwhile: these rows are not its rows.
+            if (request != _svrVerDialogRequest) return;
             SvrDlgLoadingState.Visibility = Visibility.Collapsed;
 
             if (!allVersions.TryGetValue(update.DeviceName, out var versions) || versions.Count == 0)
@@ -110,8 +114,10 @@ public partial class MainWindow
                         0, 1, new Duration(TimeSpan.FromMilliseconds(200))));
                 // Awaiting here yields to the dispatcher, so each row starts its fade 35 ms after
                 // the previous one; with 10 rows the last begins about 315 ms in. The method keeps
-                // running after the dialog is closed and only touches rows it already built.
+                // running after the dialog is closed and stops once it is reopened, whose rows
+                // replace these.
                 await Task.Delay(35);
+                if (request != _svrVerDialogRequest) return;
             }
         }
         catch (Exception ex)
