@@ -550,7 +550,7 @@ public partial class MainWindow : Window
         spinner.Visibility = showSpinner ? Visibility.Visible : Visibility.Collapsed;
         text.Text = msg;
         text.Foreground = new SolidColorBrush(
-            isError ? Color.FromRgb(220, 38, 38) : Color.FromRgb(107, 114, 128));
+            isError ? Red.Dot : Color.FromRgb(107, 114, 128));
     }
 
     private void ShowActivateStatus(string msg, bool isError, bool showSpinner = false)
@@ -559,7 +559,7 @@ public partial class MainWindow : Window
         ActivateSpinnerWrap.Visibility = showSpinner ? Visibility.Visible : Visibility.Collapsed;
         ActivateStatusText.Text = msg;
         ActivateStatusText.Foreground = new SolidColorBrush(
-            isError ? Color.FromRgb(220, 38, 38) : Color.FromRgb(5, 150, 105));
+            isError ? Red.Dot : Green.Dot);
     }
 
     private static readonly Regex _digitsOnly = new Regex(@"^\d+$");
