@@ -154,8 +154,8 @@ public static class DriverInstaller
             var files = Directory.GetFiles(flat);
             App.Log($"[DriverInstaller] Case 1 (corrupted, same version): restoring {files.Length} file(s) " +
                     $"[{string.Join(", ", files.Select(Path.GetFileName))}] to '{update.DriverDir}'");
-            var lastError = await ReplaceDriverFilesAsync(flat, update.DeviceName, update.DriverDir, progress, ct);
-            return (lastError, "File restore");
+            var restoreReboot = await ReplaceDriverFilesAsync(flat, update.DeviceName, update.DriverDir, progress, ct);
+            return (restoreReboot, "File restore");
         }
 
         // --- Scan for INF ---
@@ -165,9 +165,8 @@ public static class DriverInstaller
         if (infPath != null)
         {
             App.Log($"[DriverInstaller] Found INF: {infPath}");
-            var (rebootRequired, technique) = await InstallFromInfAsync(
+            return await InstallFromInfAsync(
                 infPath, sourceDir, tempDir, update, progress, ct);
-            return (rebootRequired, technique);
         }
 
         // --- No INF: scan for bundled installer EXE ---
@@ -184,9 +183,8 @@ public static class DriverInstaller
                 if (innerInf != null)
                 {
                     App.Log($"[DriverInstaller] Found INF inside EXE: {innerInf}");
-                    var (rebootRequired, technique) = await InstallFromInfAsync(
+                    return await InstallFromInfAsync(
                         innerInf, extracted, tempDir, update, progress, ct);
-                    return (rebootRequired, technique);
                 }
             }
 
@@ -759,7 +757,7 @@ public static class DriverInstaller
         {
             App.Log($"[DriverInstaller] UpdateDriverForPlugAndPlayDevices hwid='{hwId}' inf='{infPath}'");
             var ok = NativeMethods.UpdateDriverForPlugAndPlayDevices(
-                IntPtr.Zero, hwId, infPath, 1 /*INSTALLFLAG_FORCE*/, out var reboot);
+                IntPtr.Zero, hwId, infPath, NativeMethods.INSTALLFLAG_FORCE, out var reboot);
             var err = Marshal.GetLastWin32Error();
             App.Log($"[DriverInstaller] UpdateDriverForPlugAndPlayDevices ok={ok} err=0x{err:X8} reboot={reboot}");
             return (ok, reboot);
@@ -1082,7 +1080,7 @@ try {
 
     internal static string GetErrorName(int code) => code switch
     {
-        unchecked((int)0xE000022F) => "SPAPI_E_DEVICE_INSTALLER_NOT_READY (PnP manager busy)",
+        Pnputil_DeviceInstallerNotReady => "SPAPI_E_DEVICE_INSTALLER_NOT_READY (PnP manager busy)",
         unchecked((int)0xE0000241) => "SPAPI_E_FILE_HASH_NOT_IN_CATALOG (driver file not in .cat — signing issue)",
         unchecked((int)0xE0000242) => "SPAPI_E_FILE_HASH_NOT_IN_CATALOG",
         unchecked((int)0xE0000247) => "SPAPI_E_SIGNATURE_OSATTRIBUTE_MISMATCH (driver not compatible with this Windows version)",

@@ -184,9 +184,8 @@ namespace DriverManager
         {
             panel.Children.Clear();
 
-            foreach (var (rawLabel, value) in rows)
+            foreach (var (label, value) in rows)
             {
-                var label = rawLabel;
                 if (string.IsNullOrEmpty(label))
                 {
                     if (!string.IsNullOrEmpty(value))
