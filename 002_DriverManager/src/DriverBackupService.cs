@@ -722,13 +722,13 @@ public static class DriverBackupService
         catch (Exception ex) { App.Log($"[PrinterHeal] AutoBindPrintersToDrivers: {ex.Message}"); }
     }
 
-    public static void FixDownPrinterQueues(bool suppressRetryNo)
+    public static void FixDownPrinterQueues(bool suppressRetry)
     {
         try
         {
             int onlined = SetQueuesOnline(null);
             var stillDown = ReadPrinterQueues().Where(q => q.Down).Select(q => q.Name).ToList();
-            if (stillDown.Count > 0 && !suppressRetryNo)
+            if (stillDown.Count > 0 && !suppressRetry)
             {
                 App.Log($"[PrinterHeal] Still down: {string.Join(", ", stillDown)} — restarting spooler");
                 RestartSpooler();
@@ -759,7 +759,7 @@ public static class DriverBackupService
         {
             App.Log($"[PrinterHeal] Verify round {round}: re-linking and bringing queues online");
             AutoBindPrintersToDrivers();
-            FixDownPrinterQueues(suppressRetryNo: true);
+            FixDownPrinterQueues(suppressRetry: true);
             Thread.Sleep(2000);
             assessment = AssessPrinterHeal(names);
         }

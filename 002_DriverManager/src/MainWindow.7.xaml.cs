@@ -110,7 +110,7 @@ public partial class MainWindow : Window
                 {
                     dynamic u = results.Updates[i];
                     string name = (string)u.Title ?? "";
-                    string driverClass = "";
+                    string provider = "";
                     string version = "";
                     string description = "";
                     string hardwareId = "";
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
                     // Driver properties can throw on some update objects. Each one is read on its
                     // own, so one bad property leaves only that field empty and the update is
                     // still listed.
-                    try { driverClass = u.DriverProvider ?? ""; } catch { }
+                    try { provider = u.DriverProvider ?? ""; } catch { }
                     try { version = u.DriverVersion ?? ""; } catch { }
                     try { description = u.Description ?? ""; } catch { }
                     try { hardwareId = u.DriverHardwareID ?? ""; } catch { }
@@ -136,10 +136,10 @@ public partial class MainWindow : Window
 
                     // If there is no provider, it is taken from the title text before the first "
                     // - ". For example, "Contoso - Display - 1.2.3" gives "Contoso".
-                    if (string.IsNullOrWhiteSpace(driverClass) && name.Contains(" - "))
+                    if (string.IsNullOrWhiteSpace(provider) && name.Contains(" - "))
                     {
                         var parts = name.Split(" - ");
-                        if (parts.Length >= 2) driverClass = parts[0].Trim();
+                        if (parts.Length >= 2) provider = parts[0].Trim();
                     }
                     if (string.IsNullOrWhiteSpace(version))
                     {
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
                     {
                         IsSelected      = true,
                         DeviceName      = name,
-                        Publisher       = driverClass,
+                        Publisher       = provider,
                         NewVersion      = version,
                         VersionBefore   = matchVersion,
                         DeviceInstanceId = matchInstanceId,
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
                         SizeDisplay     = DriverServerClient.FormatBytes(maxBytes),
                         Source          = UpdateSource.WindowsUpdate,
                         WuaUpdate       = u,
-                        IsGeneric       = IsWindowsGenericDriver(driverClass, name)
+                        IsGeneric       = IsWindowsGenericDriver(provider, name)
                     });
                 }
             }

@@ -323,8 +323,7 @@ namespace DriverManager
                 // target was attempted above, so the progress figure reaches the total. For example,
                 // with 2 WU updates and 3 server targets, the last update reads "5 of 5 processed".
                 processed++;
-                int ringVal = wuaTargets.Count + processed;
-                Dispatcher.Invoke(() => TxtLoadingDetail.Text = $"{ringVal} of {wuaTargets.Count + serverTargets.Count} processed");
+                Dispatcher.Invoke(() => TxtLoadingDetail.Text = $"{wuaTargets.Count + processed} of {wuaTargets.Count + serverTargets.Count} processed");
             }
 
             // ── History for Windows Update binds ──────────────────────────────

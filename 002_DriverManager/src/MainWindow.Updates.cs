@@ -243,12 +243,12 @@ public partial class MainWindow
             List<DriverUpdate> stillMissing = targets
                 .Where(u => u.Source != UpdateSource.WindowsUpdate && string.IsNullOrEmpty(u.DownloadUrl) && !u.IsDriverStorePackage)
                 .ToList();
-            // Despite its name, this is also true when any target already has a DownloadUrl or a
+            // True when any target is a Windows Update row, already has a DownloadUrl or is a
             // driver-store package. The install goes ahead unless every server target is
             // unresolved and none is installable.
-            bool hasWuaTarget = targets.Any(u => u.Source == UpdateSource.WindowsUpdate || !string.IsNullOrEmpty(u.DownloadUrl) || u.IsDriverStorePackage);
+            bool hasInstallableTarget = targets.Any(u => u.Source == UpdateSource.WindowsUpdate || !string.IsNullOrEmpty(u.DownloadUrl) || u.IsDriverStorePackage);
 
-            if (stillMissing.Count > 0 && !hasWuaTarget)
+            if (stillMissing.Count > 0 && !hasInstallableTarget)
             {
                 StopUpdateSpinner();
                 BtnCheckUpdates.IsEnabled   = true;
@@ -571,12 +571,12 @@ public partial class MainWindow
                     TxtUpdateRingIcon.Visibility      = Visibility.Collapsed;
                     TxtUpdateRingCount.Visibility     = Visibility.Visible;
                     TxtUpdateRingCount.Text           = "No printer driver issues";
-                    SetUpdateProgress(90);
+                    SetUpdateProgress(driverPhaseEnd);
                 });
                 // FixPrintersSilentlyAsync returns one entry per printer it touched. An empty
                 // error means success.
                 List<(string name, string? err)> preFix = await FixPrintersSilentlyAsync();
-                DriverBackupService.FixDownPrinterQueues(suppressRetryNo: false);
+                DriverBackupService.FixDownPrinterQueues(suppressRetry: false);
                 // Re-run the driver↔printer link repair once the sweep (and the queue
                 // restart above) may have changed the printer store.
                 DriverBackupService.AutoBindPrintersToDrivers();
@@ -602,7 +602,7 @@ public partial class MainWindow
                     TxtUpdateRingIcon.Visibility  = Visibility.Collapsed;
                     TxtUpdateRingCount.Visibility = Visibility.Visible;
                     TxtUpdateRingCount.Text       = $"90/100 · fixing printers";
-                    SetUpdateProgress(90);
+                    SetUpdateProgress(driverPhaseEnd);
                 });
 
                 // Snapshot of flagged printer names — /printerfix runs printui /dl /n <name>
@@ -627,7 +627,7 @@ public partial class MainWindow
                     TxtInstallStatus.Text         = "Healing printers before driver update…";
                     TxtLoadingDetail.Text         = "Healing printers before driver update…";
                     TxtUpdateRingCount.Text       = "90/100 · healing printers first";
-                    SetUpdateProgress(90);
+                    SetUpdateProgress(driverPhaseEnd);
                 });
                 DriverBackupService.HealPrinterQueues(healedNames);
                 DriverBackupService.AutoBindPrintersToDrivers();
@@ -1062,8 +1062,6 @@ public partial class MainWindow
 
                 // The target version is reported: the row's VersionAfter holds the interim
                 // "Updating…" text set above.
-                string intVersionAfter = t.NewVersion;
-
                 var heal = await DriverServerClient.ReportHealthyDriversAsync(
                     serverUrlSnap,
                     appHash,
@@ -1071,7 +1069,7 @@ public partial class MainWindow
                     {
                         DeviceInstanceId = t.DeviceInstanceId,
                         DriverName       = t.DeviceName,
-                        DriverVersion    = intVersionAfter,
+                        DriverVersion    = t.NewVersion,
                     }]);
 
                 if (!heal.Clean)
@@ -1096,7 +1094,7 @@ public partial class MainWindow
                 if (inst is null)
                     continue;
                 if (integrityReplacements.TryGetValue(inst, out string? replacement))
-                    flag["InstanceKeys"] = (string?)System.Text.Json.Nodes.JsonValue.Create(replacement);
+                    flag["InstanceKeys"] = System.Text.Json.Nodes.JsonValue.Create(replacement);
             }
             // Reconciles only DriverServer targets under the DriverIssue type, letting the server
             // drop issue entries for devices not in this list.
