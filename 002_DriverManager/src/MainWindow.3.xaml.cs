@@ -46,13 +46,13 @@ namespace DriverManager
                     // again.
                     var escaped = deviceInstanceId.Replace("\\", "\\\\").Replace("'", "\\'");
 
-                    using (var order = new System.Management.ManagementObjectSearcher(
+                    using (var entitySearcher = new System.Management.ManagementObjectSearcher(
                         $"SELECT HardwareID, CompatibleID, Service, ClassGuid, PNPClass, Manufacturer, ConfigManagerErrorCode " +
                         $"FROM Win32_PnPEntity WHERE DeviceID = '{escaped}'"))
                     {
                         // Only the first match is used. A DeviceID normally matches one entity,
                         // and the break stops at the first one even if more come back.
-                        foreach (var obj in order.Get())
+                        foreach (var obj in entitySearcher.Get())
                         {
                             hwIds      = obj["HardwareID"] as string[] ?? Array.Empty<string>();
                             compatIds  = obj["CompatibleID"] as string[] ?? Array.Empty<string>();
@@ -473,7 +473,7 @@ namespace DriverManager
         {
             var check = ((System.Windows.Controls.CheckBox)sender).IsChecked == true;
             foreach (var b in _rollbackBackups) b.IsSelected = check;
-            ((System.Windows.Data.CollectionView)RollbackGrid.Items).Refresh();
+            RollbackGrid.Items.Refresh();
             UpdateRestoreSelectedButton();
         }
 

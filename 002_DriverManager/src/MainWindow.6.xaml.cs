@@ -15,12 +15,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using DriverCore;
-using WMMenu = System.Windows.Controls.ContextMenu;
-using WMMenuItem = System.Windows.Controls.MenuItem;
-using WMBorder = System.Windows.Controls.Border;
-using WMPanel  = System.Windows.Controls.DockPanel;
-using WMLabel  = System.Windows.Controls.TextBlock;
-using WMMenuSep= System.Windows.Controls.Separator;
 
 namespace DriverManager
 {

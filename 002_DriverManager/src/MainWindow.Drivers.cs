@@ -135,16 +135,16 @@ public partial class MainWindow
 
                         // ConfigManagerErrorCode: 0 = working; anything else means the device
                         // failed to start and would keep erroring on every reboot.
-                        string deviceCode = obj["DeviceID"]?.ToString() ?? "";
+                        string deviceId = obj["DeviceID"]?.ToString() ?? "";
                         // A device with no entity row counts as OK. In that case entityError stays
                         // 0, so the status label and the report check below also treat it as
                         // healthy.
-                        bool entityOk = !errorCodeByDeviceId.TryGetValue(deviceCode, out uint entityError)
+                        bool entityOk = !errorCodeByDeviceId.TryGetValue(deviceId, out uint entityError)
                                         || entityError == 0 || IsTransientDeviceCode(entityError);
 
                         // Prefer the live driver-store version; the WMI value can be stale.
                         string? wmiVersion   = obj["DriverVersion"]?.ToString();
-                        string? liveVersion  = DriverBackupService.GetRegistryDriverVersion(deviceCode);
+                        string? liveVersion  = DriverBackupService.GetRegistryDriverVersion(deviceId);
                         string  driverVersion = !string.IsNullOrEmpty(liveVersion) ? liveVersion
                                               : !string.IsNullOrEmpty(wmiVersion)  ? wmiVersion
                                               : "0.0.0.0";
@@ -157,7 +157,7 @@ public partial class MainWindow
                         string provider      = obj["DriverProviderName"]?.ToString() ?? "";
 
                         // Prefer the friendly name from Win32_PnPEntity when it has one.
-                        string displayName = entityByDeviceId.TryGetValue(deviceCode, out var entityInfo)
+                        string displayName = entityByDeviceId.TryGetValue(deviceId, out var entityInfo)
                                              && !string.IsNullOrEmpty(entityInfo.Name)
                             ? entityInfo.Name
                             : deviceName;
@@ -176,7 +176,7 @@ public partial class MainWindow
                                     ? "Disconnected"
                                     : DeviceStatusLabel(entityError),
                             DeviceClass      = isPrinter ? "" : devClass,
-                            DeviceInstanceId = deviceCode,
+                            DeviceInstanceId = deviceId,
                             ConfigManagerErrorCode = entityError,
                             DriverType       = "NonPrinter",
                         });
@@ -196,7 +196,7 @@ public partial class MainWindow
                                 ErrorCode        = entityError.ToString(),
                                 InfName          = infName,
                                 Provider         = provider,
-                                DeviceInstanceId = deviceCode,
+                                DeviceInstanceId = deviceId,
                             });
                     }
                 }
@@ -213,10 +213,9 @@ public partial class MainWindow
                 {
                     // Skips devices already listed by the signed-driver pass.
                     if (listedDeviceIds.Contains(did)) continue;
-                    // The condition reads as: has a class and entError == 0. So a classed device
-                    // is kept only when it reports an error, while an unclassed one passes this
-                    // check regardless of its code.
-                    if (!string.IsNullOrEmpty(entClass) && entError != 0 == false) continue;
+                    // A classed device is kept only when it reports an error, while an unclassed
+                    // one passes this check regardless of its code.
+                    if (!string.IsNullOrEmpty(entClass) && entError == 0) continue;
                     // A nameless device is listed only when it has an error code, and then as
                     // "Unknown device".
                     if (string.IsNullOrWhiteSpace(entName) && entError == 0) continue;

@@ -165,10 +165,9 @@ public partial class MainWindow
         HistDtlMethod.Text          = string.IsNullOrEmpty(entry.InstallMethod) ? "—" : entry.InstallMethod;
 
         // Rollbacks get an orange source badge, everything else blue.
-        bool isRb = entry.IsRollback;
         HistDtlSourceBadge.Background = new System.Windows.Media.SolidColorBrush(
             (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(
-                isRb ? "#E65100" : "#0277BD"));
+                entry.IsRollback ? "#E65100" : "#0277BD"));
         HistDtlSourceText.Text = entry.Source;
         HistDtlTypeText.Text   = entry.DriverType;
 
