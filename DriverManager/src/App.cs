@@ -22,7 +22,7 @@ namespace DriverManager
             Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scan_cache.json");
 
         /// <summary>scan_cache.json: the scan cache and the settings MainWindow saves.</summary>
-        public static string FilePath => _scanCachePath;
+        public static string ScanCachePath => _scanCachePath;
 
         /// <summary>Returns the ServerUrl from appguard.json, or the fallback if not set.</summary>
         public static string ReadServerUrl(string fallback = "http://localhost:5050")

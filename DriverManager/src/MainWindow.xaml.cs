@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     /// The scan cache and the app config share one file, so every writer has to merge rather than
     /// overwrite.
     /// </summary>
-    private static readonly string _scanCachePath = AppGuardConfig.FilePath;
+    private static readonly string _scanCachePath = AppGuardConfig.ScanCachePath;
     private DriverUpdate? _detailsUpdate;
     private bool _driversLoadInProgress;
 

@@ -9,13 +9,13 @@ public sealed class AppGuardConfigTests : IDisposable
     private static void Write(string appGuard, string scanCache)
     {
         File.WriteAllText(AppGuardJson, appGuard);
-        File.WriteAllText(AppGuardConfig.FilePath, scanCache);
+        File.WriteAllText(AppGuardConfig.ScanCachePath, scanCache);
     }
 
     public void Dispose()
     {
         File.Delete(AppGuardJson);
-        File.Delete(AppGuardConfig.FilePath);
+        File.Delete(AppGuardConfig.ScanCachePath);
     }
 
     [Fact]
